@@ -454,11 +454,11 @@ namespace ZENLELIO.MTB.MicControl
 
             // Change events fire before the cached fields are updated, so handlers reading the
             // cached fields see the old value.
-            MTBOnOff onoff = ((MTBCtrlLamp)this).ReadOnOff();
+            MTBOnOff onoff = ReadOnOff();
             OnOnOffChanged(onoff);
             m_OnOff = onoff;
 
-            onoff = ((MTBCtrlLamp)this).Read3200K();
+            onoff = Read3200K();
             On3200KChanged(onoff);
             m_3200K = onoff;
             return true;

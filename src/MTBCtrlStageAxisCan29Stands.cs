@@ -48,11 +48,11 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			m_HasOnOff = false;
 			m_OnOff = MTBOnOff.On;
-			m_CalibrationModes = MTBCalibrationModes.Load + MTBCalibrationModes.Home + MTBCalibrationModes.HP32769;
+			m_CalibrationModes = MTBCalibrationModes.Load | MTBCalibrationModes.Home | MTBCalibrationModes.HP32769;
 			m_CalibrationMode = MTBCalibrationModes.ToBeCalibrated;
 			m_HasLoadWork = false ;
 			m_LoadWorkType = MTBLoadWorkPosition.Near;
-			m_HasSWLimit = MTBLimits.Lower + MTBLimits.Upper;
+			m_HasSWLimit = MTBLimits.Lower | MTBLimits.Upper;
 			m_UpperSWLimit = 0;
 			m_LowerSWLimit = 0;
 			m_IsOnSWLimit = MTBLimits.None;
