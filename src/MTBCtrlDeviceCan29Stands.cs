@@ -36,6 +36,7 @@ namespace ZENLELIO.MTB.MicControl
                 log.Debug("InitFromXML");
 
             base.InitFromXML(node, toCompare);
+            m_HasStatistics = ReadXmlBool(node, "HasStatistics");
             // Set after the base call so that it replaces whatever the XML set for the BIOS node
             // address.
             m_CanBIOSNodeAddress = 0x15;

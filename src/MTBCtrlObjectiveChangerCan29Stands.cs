@@ -83,14 +83,15 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				// Read typeid
 				string objTypeString = MTBTool.ConvertCan29String(msgBytes, 4);
-				CreateObjectiveType(objTypeString, m_DescriptorEntries, position);
+				if (!CreateObjectiveType(objTypeString, m_DescriptorEntries, position))
+					CreateObjectiveType(null, m_DescriptorEntries, position);
 			}
 		}
 
 
 		/// <summary>
-		/// A null or unknown id falls back to building the objective from the raw descriptors.
-		/// Returns false only when neither the XML nor the descriptors produce an element.
+		/// A null id builds the objective from the raw descriptors. Returns false when an id is
+		/// unknown to the XML, or when the descriptors produce no element.
 		/// </summary>
 		protected bool CreateObjectiveType(string id, Dictionary<int, MTBCan29Descriptor> descriptorEntries, short position)
 		{
@@ -121,7 +122,7 @@ namespace ZENLELIO.MTB.MicControl
 					elem = objective;
 				}
 			}
-			else if (descriptorEntries != null)
+			else if (id == null && descriptorEntries != null)
 			{
 				elem = new MTBCtrlObjectiveCan29Stands(this, position, descriptorEntries);
 			}

@@ -104,6 +104,7 @@ namespace ZENLELIO.MTB.MicControl
 
             m_Device = new MTBCtrlDeviceCan29Stands(this);
             m_Device.InitFromXML(deviceNode, null);
+            m_Device.Connect();
 
             foreach (XmlNode componentNode in deviceNode.SelectNodes("component"))
             {
@@ -116,8 +117,6 @@ namespace ZENLELIO.MTB.MicControl
                 component.InitFromXML(componentNode, null);
                 m_Components.Add(component);
             }
-
-            m_Device.Connect();
 
             foreach (MTBCtrlComponent component in m_Components)
                 component.Init();

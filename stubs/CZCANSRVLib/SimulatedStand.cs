@@ -22,6 +22,7 @@ namespace CZCANSRVLib
         private const int CLASS_ACK = 8;
         private const int BIOS_CMD = 0xA0;
         private const int LAMP_CMD = 0xA2;
+        private const int AXIS_CMD = 0xA3;
         private const int SERVO_CMD = 0xA4;
         private const int SUB_DESCRIPTOR = 5;
         private const int SUB_STATUS = 7;
@@ -146,6 +147,11 @@ namespace CZCANSRVLib
                 return;
 
             m_Values[(dest, cmdNr, readSub, id)] = data;
+            if ((cmdNr == AXIS_CMD || cmdNr == SERVO_CMD) && (readSub == SUB_PARAM || sub == 0) && Array.FindIndex(data, 1, v => v != 0) < 0)
+            {
+                // a stop (speed 0): the part settles where it stands
+                Send(CLASS_EVENT, (short)cmdNr, 3, pid, (Get(dest, cmdNr, 1, id) as byte[]) ?? new byte[] { id, 0, 0 });
+            }
             if (cmdClass != MSG_WRITE) return;
 
             if (readSub == 1 && cmdNr >= 0xA1 && cmdNr <= SERVO_CMD)
