@@ -48,6 +48,17 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Queues one call of every handler of an event.
+        /// </summary>
+        public static void FireEvent(string source, Delegate handlers, params object[] args)
+        {
+            if (handlers == null)
+                return;
+            foreach (Delegate del in handlers.GetInvocationList())
+                FireAndForget(source, del, args);
+        }
+
+        /// <summary>
         /// Logs a subscriber that could not be called.
         /// </summary>
         public static void TraceEventException(Exception ex, Delegate eventDelegate)

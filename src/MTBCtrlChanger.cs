@@ -109,24 +109,6 @@ namespace ZENLELIO.MTB.MicControl
 		public event MTBPositionChangedHandler MTBTargetPositionChangedEvent = null;
 		public event MTBElementChangedHandler MTBElementChangedEvent = null;
 
-		private void RaiseEvent(Delegate handlers, params object[] args)
-		{
-			if (handlers == null)
-				return;
-
-			foreach (Delegate del in handlers.GetInvocationList())
-			{
-				try
-				{
-					AsyncHelper.FireAndForget(m_UniqueName, del, args);
-				}
-				catch (Exception ex)
-				{
-					AsyncHelper.TraceEventException(ex, del);
-				}
-			}
-		}
-
 	#endregion
 
 	#region Properties

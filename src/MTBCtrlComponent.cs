@@ -41,60 +41,26 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public void OnMTBBusyChanged(bool busy)
         {
-            if (MTBBusyChangedEvent != null)
-            {
-                foreach (MTBBusyChangedHandler del in MTBBusyChangedEvent.GetInvocationList())
-                {
-                    try
-                    {
-                        AsyncHelper.FireAndForget(m_UniqueName, del, busy);
-                    }
-                    catch (Exception ex)
-                    {
-                        MTBBusyChangedEvent -= del;
-                        AsyncHelper.TraceEventException(ex, MTBBusyChangedEvent);
-                    }
-                }
-            }
+            RaiseEvent(MTBBusyChangedEvent, busy);
         }
 
         public void OnMTBLockingChanged(bool locked)
         {
-            if (MTBLockingChangedEvent != null)
-            {
-                foreach (MTBLockingChangedHandler del in MTBLockingChangedEvent.GetInvocationList())
-                {
-                    try
-                    {
-                        AsyncHelper.FireAndForget(m_UniqueName, del, locked);
-                    }
-                    catch (Exception ex)
-                    {
-                        MTBLockingChangedEvent -= del;
-                        AsyncHelper.TraceEventException(ex, MTBLockingChangedEvent);
-                    }
-                }
-            }
+            RaiseEvent(MTBLockingChangedEvent, locked);
         }
 
         public void OnMTBError(MTBExceptionCode code, string message)
         {
             log.ErrorFormat("{0}: {1} ({2})", m_Name, message, code);
-            if (MTBErrorEvent != null)
-            {
-                foreach (MTBErrorHandler del in MTBErrorEvent.GetInvocationList())
-                {
-                    try
-                    {
-                        AsyncHelper.FireAndForget(m_UniqueName, del, code, message);
-                    }
-                    catch (Exception ex)
-                    {
-                        MTBErrorEvent -= del;
-                        AsyncHelper.TraceEventException(ex, MTBErrorEvent);
-                    }
-                }
-            }
+            RaiseEvent(MTBErrorEvent, code, message);
+        }
+
+        /// <summary>
+        /// Queues one call of every handler of an event.
+        /// </summary>
+        protected void RaiseEvent(Delegate handlers, params object[] args)
+        {
+            AsyncHelper.FireEvent(m_UniqueName, handlers, args);
         }
         #endregion
 

@@ -54,27 +54,6 @@ namespace ZENLELIO.MTB.MicControl
 		public event MTBPositionChangedHandler MTBPositionChangedEvent = null;
 		public event MTBPositionChangedHandler MTBPositionSettledEvent = null;
 		public event MTBPositionChangedHandler MTBTargetPositionChangedEvent = null;
-
-		/// <summary>
-		/// Queues one call of every handler of an event.
-		/// </summary>
-		protected void RaiseEvent(Delegate handlers, params object[] args)
-		{
-			if (handlers == null)
-				return;
-
-			foreach (Delegate del in handlers.GetInvocationList())
-			{
-				try
-				{
-					AsyncHelper.FireAndForget(m_UniqueName, del, args);
-				}
-				catch (Exception ex)
-				{
-					AsyncHelper.TraceEventException(ex, del);
-				}
-			}
-		}
 		#endregion
 
 		#region properties

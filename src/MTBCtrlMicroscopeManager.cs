@@ -83,98 +83,74 @@ namespace ZENLELIO.MTB.MicControl
         public event MTBKeyFunctionsLabelChangedHandler MTBKeyFunctionsLabelChangedEvent;
         public event MTBKeyFunctionsExecuteHandler MTBKeyFunctionsExecuteEvent;
 
-        /// <summary>
-        /// Raises an event the way the objective changer does: each handler is called
-        /// asynchronously, a handler that throws while being queued is removed.
-        /// </summary>
-        internal static void FireEvent<T>(ref T handlers, string source, params object[] args) where T : Delegate
-        {
-            if (handlers == null)
-            {
-                return;
-            }
-            foreach (Delegate del in handlers.GetInvocationList())
-            {
-                try
-                {
-                    AsyncHelper.FireAndForget(source, del, args);
-                }
-                catch (Exception ex)
-                {
-                    handlers = (T)Delegate.Remove(handlers, del);
-                    AsyncHelper.TraceEventException(ex, handlers);
-                }
-            }
-        }
-
         protected void OnMTBLaserSafetyChanged(MTBLaserSafety laserSafety)
         {
-            FireEvent(ref MTBLaserSafetyChangedEvent, m_UniqueName, laserSafety);
+            RaiseEvent(MTBLaserSafetyChangedEvent, laserSafety);
         }
 
         protected void OnMTBParfocalCorrectionChangedEvent(MTBOnOff onOff)
         {
-            FireEvent(ref MTBParfocalCorrectionChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBParfocalCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBLoadWorkCouplingOnOffChanged(MTBOnOff onOff)
         {
-            FireEvent(ref MTBLoadWorkCouplingOnOffChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBLoadWorkCouplingOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireEvent(ref MTBParcentralCorrectionOnOffChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBParcentralCorrectionOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBParcentralCorrectionSilentModeOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireEvent(ref MTBParcentralCorrectionSilentModeOnOffChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBParcentralCorrectionSilentModeOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBObjectiveCorrFocusCorrectionChangedEvent(MTBOnOff onOff)
         {
-            FireEvent(ref MTBObjectiveCorrFocusCorrectionChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBObjectiveCorrFocusCorrectionChangedEvent, onOff);
         }
 
         protected void OnMTBDazzleProtectionOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireEvent(ref MTBDazzleProtectionOnOffChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBDazzleProtectionOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBLightManagerTemporaryOnOffChangedEvent(MTBOnOff onOff)
         {
-            FireEvent(ref MTBLightManagerTemporaryOnOffChangedEvent, m_UniqueName, onOff);
+            RaiseEvent(MTBLightManagerTemporaryOnOffChangedEvent, onOff);
         }
 
         protected void OnMTBContrastManagerModeChangedEvent(MTBContrastManagerModes mode)
         {
-            FireEvent(ref MTBContrastManagerModeChangedEvent, m_UniqueName, mode);
+            RaiseEvent(MTBContrastManagerModeChangedEvent, mode);
         }
 
         protected void OnMTBContrastManagerContrastMethodsChangedEvent(MTBContrastManagerContrastMethods methods)
         {
-            FireEvent(ref MTBContrastManagerContrastMethodsChangedEvent, m_UniqueName, methods);
+            RaiseEvent(MTBContrastManagerContrastMethodsChangedEvent, methods);
         }
 
         protected void OnMTBContrastManagerContrastMethodChangedEvent(MTBContrastManagerContrastMethods method)
         {
-            FireEvent(ref MTBContrastManagerContrastMethodChangedEvent, m_UniqueName, method);
+            RaiseEvent(MTBContrastManagerContrastMethodChangedEvent, method);
         }
 
         protected void OnMTBLightManagerModeChangedEvent(MTBLightManagerModes mode)
         {
-            FireEvent(ref MTBLightManagerModeChangedEvent, m_UniqueName, mode);
+            RaiseEvent(MTBLightManagerModeChangedEvent, mode);
         }
 
         protected void OnMTBKeyFunctionsLabelChangedEvent(int keyIndex, string label)
         {
-            FireEvent(ref MTBKeyFunctionsLabelChangedEvent, m_UniqueName, keyIndex, label);
+            RaiseEvent(MTBKeyFunctionsLabelChangedEvent, keyIndex, label);
         }
 
         protected void OnMTBKeyFunctionsExecuteEvent(int keyIndex)
         {
-            FireEvent(ref MTBKeyFunctionsExecuteEvent, m_UniqueName, keyIndex);
+            RaiseEvent(MTBKeyFunctionsExecuteEvent, keyIndex);
         }
 
         #endregion // events

@@ -90,19 +90,7 @@ namespace ZENLELIO.MTB.MicControl
 			if ((m_XAxis != null && m_XAxis.IsBusy) || (m_YAxis != null && m_YAxis.IsBusy))
 				return;
 
-			if (MTBPositionSettledEvent == null)
-				return;
-			foreach (Delegate del in MTBPositionSettledEvent.GetInvocationList())
-			{
-				try
-				{
-					AsyncHelper.FireAndForget(m_UniqueName, del);
-				}
-				catch (Exception ex)
-				{
-					AsyncHelper.TraceEventException(ex, del);
-				}
-			}
+			RaiseEvent(MTBPositionSettledEvent);
 		}
 		#endregion
 	}

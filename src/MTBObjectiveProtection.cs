@@ -36,7 +36,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// </summary>
 		protected void OnObjectiveProtectionChanged(bool locked)
 		{
-			MTBCtrlMicroscopeManager.FireEvent(ref MTBObjectiveProtectionChangedEvent, m_OwnerMicroscopeManager.Name, locked);
+			AsyncHelper.FireEvent(m_OwnerMicroscopeManager.Name, MTBObjectiveProtectionChangedEvent, locked);
 			m_IsActive = locked;
 		}
 

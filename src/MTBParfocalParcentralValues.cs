@@ -85,17 +85,17 @@ namespace ZENLELIO.MTB.MicControl
 
 		protected void OnParfocalValueChangedEvent(int[] componentPositions, int value)
 		{
-			MTBCtrlMicroscopeManager.FireEvent(ref MTBParfocalValueChangedEvent, m_OwnerMicroscopeManager.Name, componentPositions, value);
+			AsyncHelper.FireEvent(m_OwnerMicroscopeManager.Name, MTBParfocalValueChangedEvent, componentPositions, value);
 		}
 
 		protected void OnParcentralXValueChangedEvent(int[] componentPositions, int value)
 		{
-			MTBCtrlMicroscopeManager.FireEvent(ref MTBParcentralXValueChangedEvent, m_OwnerMicroscopeManager.Name, componentPositions, value);
+			AsyncHelper.FireEvent(m_OwnerMicroscopeManager.Name, MTBParcentralXValueChangedEvent, componentPositions, value);
 		}
 
 		protected void OnParcentralYValueChangedEvent(int[] componentPositions, int value)
 		{
-			MTBCtrlMicroscopeManager.FireEvent(ref MTBParcentralYValueChangedEvent, m_OwnerMicroscopeManager.Name, componentPositions, value);
+			AsyncHelper.FireEvent(m_OwnerMicroscopeManager.Name, MTBParcentralYValueChangedEvent, componentPositions, value);
 		}
 
 		#endregion
