@@ -164,11 +164,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// </summary>
 		public bool SetPosition(string clientID, int position, MTBCmdSetModes mode, int timeout)
 		{
-			if ((m_Accessibility & (MTBAccessibility.Global | MTBAccessibility.Own)) == 0)
-				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-
-			if (IsLockedForOtherClient(clientID))
-				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
+			CheckControlAccess(clientID);
 
 			bool ok = SetPositionCmd(position, mode, timeout);
 

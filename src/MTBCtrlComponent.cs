@@ -142,6 +142,19 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
+        /// Access and locking check of every public set entry (as the shutter's Expose): throws
+        /// unless the part is controllable and not locked by another client.
+        /// </summary>
+        internal void CheckControlAccess(string clientID)
+        {
+            if ((m_Accessibility & (MTBAccessibility.Global | MTBAccessibility.Own)) == 0)
+                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
+
+            if (IsLockedForOtherClient(clientID))
+                throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
+        }
+
+        /// <summary>
         /// Local lock: true when taken, false when the client holds it already. Throws when
         /// another client holds it or the client is not logged in.
         /// </summary>

@@ -147,17 +147,6 @@ namespace ZENLELIO.MTB.MicControl
 			return StopCmd();
 		}
 
-		/// <summary>
-		/// Throws unless the part is controllable and not locked by another client.
-		/// </summary>
-		protected void CheckControlAccess(string clientID)
-		{
-			if ((m_Accessibility & (MTBAccessibility.Global | MTBAccessibility.Own)) == 0)
-				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-
-			if (IsLockedForOtherClient(clientID))
-				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
-		}
 		#endregion
 
 		#region positioning

@@ -244,18 +244,6 @@ namespace ZENLELIO.MTB.MicControl
                 cmdClass, cmdNr, cmdSubNr, data, out result, device.CanProcID, timeout);
         }
 
-        /// <summary>
-        /// Access and locking check of every public set entry (as the shutter's Expose).
-        /// </summary>
-        private void CheckAccess(string clientID)
-        {
-            if ((m_Accessibility & (MTBAccessibility.Global | MTBAccessibility.Own)) == 0)
-                throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-
-            if (this.IsLockedForOtherClient(clientID) == true)     // locked by other client
-                throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
-        }
-
         #endregion // stand access
 
         #region features and parameters
@@ -296,7 +284,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetParfocalCorrectionOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetParfocalCorrectionOnOffCmd(onOff);
         }
 
@@ -323,7 +311,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetLoadWorkCouplingOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetLoadWorkCouplingOnOffCmd(onOff);
         }
 
@@ -350,7 +338,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetParcentralCorrectionOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetParcentralCorrectionOnOffCmd(onOff);
         }
 
@@ -365,7 +353,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetParcentralCorrectionSilentModeOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetParcentralCorrectionSilentModeOnOffCmd(onOff);
         }
 
@@ -401,7 +389,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetObjectiveCorrFocusCorrectionOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetObjectiveCorrFocusCorrectionOnOffCmd(onOff);
         }
 
@@ -441,7 +429,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetKeyLabel(string clientID, int keyIndex, string label)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetKeyLabelCmd(keyIndex, label);
         }
 
@@ -456,7 +444,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public bool ExecuteVirtualKey(string clientID, int keyIndex, MTBCmdSetModes mode, int timeout)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             return ExecuteVirtualKeyCmd(keyIndex, mode, timeout);
         }
 
@@ -488,7 +476,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetContrastManagerMode(string clientID, MTBContrastManagerModes mode)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetContrastManagerModeCmd(mode);
         }
 
@@ -512,7 +500,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetContrastManagerContrastMethod(string clientID, MTBContrastManagerContrastMethods method)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetContrastManagerContrastMethodCmd(method);
         }
 
@@ -563,7 +551,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetLightManagerMode(string clientID, MTBLightManagerModes mode)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetLightManagerModeCmd(mode);
         }
 
@@ -578,7 +566,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetLightManagerTemporaryOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetLightManagerTemporaryOnOffCmd(onOff);
         }
 
@@ -593,7 +581,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetDazzleProtectionOnOff(string clientID, MTBOnOff onOff)
         {
-            CheckAccess(clientID);
+            CheckControlAccess(clientID);
             SetDazzleProtectionOnOffCmd(onOff);
         }
 

@@ -118,11 +118,7 @@ namespace ZENLELIO.MTB.MicControl
 		/// </summary>
 		public bool SetValues(string clientID, int[] componentPositions, int[] values)
 		{
-			if ((m_OwnerMicroscopeManager.Accessibility & (MTBAccessibility.Global | MTBAccessibility.Own)) == 0)
-				throw new MTBException(MTBResource.Instance.GetResString("errNotControllable"), MTBExceptionCode.NotControllable);
-
-			if (m_OwnerMicroscopeManager.IsLockedForOtherClient(clientID) == true)		// locked by other client
-				throw new MTBException(MTBResource.Instance.GetResString("errWrongLockingID"), MTBExceptionCode.WrongLockingID);
+			m_OwnerMicroscopeManager.CheckControlAccess(clientID);
 
 			return SetValuesCmd(componentPositions, values);
 		}
