@@ -100,6 +100,16 @@ namespace ZENLELIO.MTB.MicControl
 			return null;
 		}
 
+		/// <summary>
+		/// Takes the position from the stand once when nothing monitors the changer.
+		/// </summary>
+		public override bool FinishInitialization()
+		{
+			if (!IsMonitoring)
+				UpdatePosition(ReadPosition());
+			return base.FinishInitialization();
+		}
+
 	#endregion
 
 	#region Events

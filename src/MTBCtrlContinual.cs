@@ -119,6 +119,16 @@ namespace ZENLELIO.MTB.MicControl
 
 			stand.AddSimulatedComponent((string)args[1], (string)args[2], (short)args[3], (short)args[4], (short)args[5], (short)args[6]);
 		}
+
+		/// <summary>
+		/// Takes the position from the stand once when nothing monitors the part.
+		/// </summary>
+		public override bool FinishInitialization()
+		{
+			if (!IsMonitoring)
+				UpdatePosition(ReadPosition());
+			return base.FinishInitialization();
+		}
 		#endregion
 
 		#region public entries

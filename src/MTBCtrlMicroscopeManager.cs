@@ -429,12 +429,14 @@ namespace ZENLELIO.MTB.MicControl
 
         public void SetKeyLabel(string clientID, int keyIndex, string label)
         {
+            if (keyIndex < 0 || keyIndex >= m_KeyCount) throw new ArgumentOutOfRangeException("keyIndex");
             CheckControlAccess(clientID);
             SetKeyLabelCmd(keyIndex, label);
         }
 
         public string GetKeyLabel(int keyIndex)
         {
+            if (keyIndex < 0 || keyIndex >= m_KeyCount) throw new ArgumentOutOfRangeException("keyIndex");
             if (!IsMonitoring)
             {
                 m_KeyLabels[keyIndex] = ReadKeyLabel(keyIndex);
@@ -444,6 +446,7 @@ namespace ZENLELIO.MTB.MicControl
 
         public bool ExecuteVirtualKey(string clientID, int keyIndex, MTBCmdSetModes mode, int timeout)
         {
+            if (keyIndex < 0 || keyIndex >= m_KeyCount) throw new ArgumentOutOfRangeException("keyIndex");
             CheckControlAccess(clientID);
             return ExecuteVirtualKeyCmd(keyIndex, mode, timeout);
         }

@@ -999,7 +999,7 @@ namespace ZENLELIO.MTB.MicControl
         #region KeyFunctions
 
         /// <summary>
-        /// Key indexes 0 to 9 map to entries 0x10 to 0x19. The index is not range-checked here.
+        /// Key indexes 0 to 9 map to entries 0x10 to 0x19. SetKeyLabel has checked the index.
         /// </summary>
         public override void SetKeyLabelCmd(int keyIndex, String label)
         {

@@ -197,10 +197,17 @@ namespace MTBCtrlCan29Stands.Tests
         [Fact]
         public void TotalsFollowTheObjectivePositionAndADescriptorChangeRebuildsTheObjective()
         {
-            using (var stand = new StandFixture())
+            using (var stand = new StandFixture(seed: st =>
+            {
+                st.SetValue(StandSetup.Node, 0xA1, 1, 2, MTBTool.ConvertCan29Data((byte)2, (short)4));   // 40x
+                st.SetValue(StandSetup.Node, 0xA1, 1, 4, MTBTool.ConvertCan29Data((byte)4, (short)3));   // 2.5x
+            }))
             {
                 var objectives = Objectives(stand);
+                Assert.Equal(4, objectives.Position);
+                Assert.Equal(100, objectives.TotalMagnification, 3);
                 Move(objectives, 2);
+                Move(Optovar(stand), 1);
                 Assert.Equal(10, objectives.TotalMagnification, 3);
                 Assert.Equal(0.25, objectives.TotalAperture, 3);
 

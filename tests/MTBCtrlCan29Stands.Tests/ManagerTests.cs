@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using CZCANSRVLib;
 using Xunit;
@@ -304,16 +305,22 @@ namespace MTBCtrlCan29Stands.Tests
                 m.SetKeyLabel(Client, 9, "Snap");
                 Assert.Equal("Snap", Entry(s, 0x1320, 0x19, typeof(string)));
                 Assert.True(WaitFor(() => m.GetKeyLabel(9) == "Snap" && seen.TryGetValue(9, out string l) && l == "Snap"));
-                m.SetKeyLabel(Client, 10, "Out");
+                foreach (int outside in new[] { 10, -1 })
+                {
+                    Assert.Throws<ArgumentOutOfRangeException>(() => m.SetKeyLabel(Client, outside, "Out"));
+                    Assert.Throws<ArgumentOutOfRangeException>(() => m.GetKeyLabel(outside));
+                    Assert.Throws<ArgumentOutOfRangeException>(() => m.ExecuteVirtualKey(Client, outside, MTBCmdSetModes.Sync, 0));
+                }
+                Assert.Throws<MTBException>(() => Entry(s, 0x1320, 0x1A));   // unwritten
                 m.SetKeyLabel(Client, 0, "Live");
                 Assert.True(WaitFor(() => m.GetKeyLabel(0) == "Live"));
-                Assert.False(seen.ContainsKey(10));
-                Assert.Throws<ArgumentOutOfRangeException>(() => m.GetKeyLabel(10));
 
-                int key = -1;
-                m.MTBKeyFunctionsExecuteEvent += k => key = k;
+                var keys = new ConcurrentQueue<int>();
+                m.MTBKeyFunctionsExecuteEvent += k => keys.Enqueue(k);
                 Assert.True(m.ExecuteVirtualKey(Client, 4, MTBCmdSetModes.Sync, 0));
-                Assert.True(WaitFor(() => key == 4));
+                Assert.True(WaitFor(() => keys.Contains(4)));
+                Thread.Sleep(100);
+                Assert.Equal(new[] { 4 }, keys);
             }
         }
 
