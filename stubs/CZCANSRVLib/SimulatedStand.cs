@@ -39,6 +39,8 @@ namespace CZCANSRVLib
         private readonly Dictionary<(int, int, int, int), object> m_Values = new Dictionary<(int, int, int, int), object>();
         // descriptor message [id hi, id lo, entry, type, value...] by (id, entry)
         private readonly Dictionary<(int, int), byte[]> m_Descriptors = new Dictionary<(int, int), byte[]>();
+        // CAN ids of the parts locked at the stand
+        private readonly HashSet<int> m_Locked = new HashSet<int>();
         #endregion
 
         #region Constructor and properties
@@ -143,16 +145,41 @@ namespace CZCANSRVLib
                 Send(CLASS_EVENT, BIOS_CMD, SUB_CONTRAST_METHOD, pid, data);
                 return;
             }
-            if (cmdNr == BIOS_CMD && sub >= 66 && sub <= 68)   // BIOS lock, unlock, renew lock
+            if (cmdNr == BIOS_CMD && (sub == 66 || sub == 67))
+            {
+                // BIOS lock, unlock: [shifter, Int32 high mask, Int32 low mask], one bit a part
+                ulong mask = (ulong)(uint)ReadInt32(data, 1) << 32 | (uint)ReadInt32(data, 5);
+                for (int bit = 0; bit < 64; bit++)
+                    if ((mask >> bit & 1) != 0)
+                        SetLocked(data[0] * 64 + bit, sub == 66);
+                return;
+            }
+            if (cmdNr == BIOS_CMD && sub == 68)   // renew lock
                 return;
 
-            m_Values[(dest, cmdNr, readSub, id)] = data;
-            if ((cmdNr == AXIS_CMD || cmdNr == SERVO_CMD) && (readSub == SUB_PARAM || sub == 0) && Array.FindIndex(data, 1, v => v != 0) < 0)
+            // a part's command with its locked sub (sub | 0x10) locks it, the plain sub frees it
+            if (cmdNr >= BIOS_CMD && cmdNr <= SERVO_CMD && (readSub == 1 || readSub >= SUB_PARAM && readSub <= 0x22))
+                SetLocked(id, (sub & 0x10) != 0);
+
+            if (readSub == 1 && cmdNr == AXIS_CMD && m_Values.ContainsKey((id, 2, 9, 0)) && data.Length > 5 && (data[5] & 3) == 1)
             {
-                // a stop (speed 0): the part settles where it stands
-                Send(CLASS_EVENT, (short)cmdNr, 3, pid, (Get(dest, cmdNr, 1, id) as byte[]) ?? new byte[] { id, 0, 0 });
+                // a stage controller's relative move: the step is added to the held position
+                data = (byte[])data.Clone();
+                Array.Copy(Int32Bytes(ReadInt32((Get(dest, cmdNr, 1, id) as byte[]) ?? new byte[5], 1) + ReadInt32(data, 1)), 0, data, 1, 4);
             }
-            if (cmdClass != MSG_WRITE) return;
+            m_Values[(dest, cmdNr, readSub, id)] = data;
+            // a stop (speed 0): the part settles where it stands, after the acknowledgement
+            bool stop = (cmdNr == AXIS_CMD || cmdNr == SERVO_CMD) && (readSub == SUB_PARAM || sub == 0) && Array.FindIndex(data, 1, v => v != 0) < 0;
+            if (cmdClass == MSG_WRITE)
+                Answer(dest, cmdNr, sub, readSub, pid, data, stop);
+            if (stop)
+                Send(CLASS_EVENT, (short)cmdNr, 3, pid, (Get(dest, cmdNr, 1, id) as byte[]) ?? new byte[] { id, 0, 0 });
+        }
+
+        /// <summary>The messages and the acknowledgement of a write that asks for completion.</summary>
+        private void Answer(int dest, int cmdNr, int sub, int readSub, short pid, byte[] data, bool stop)
+        {
+            byte id = data.Length > 0 ? data[0] : (byte)0;
 
             if (readSub == 1 && cmdNr >= 0xA1 && cmdNr <= SERVO_CMD)
             {
@@ -165,19 +192,29 @@ namespace CZCANSRVLib
                 // lamp parameter p: 0 off, 1 on, 2 on + 3200K; kept in status bits 18 and 19
                 byte[] status = (byte[])((Get(dest, LAMP_CMD, SUB_STATUS, id) as byte[]) ?? new byte[5]).Clone();
                 status[0] = id;
-                int bits = ReadInt32(status, 1) & ~(3 << 18) | (data[1] >= 1 ? 1 << 18 : 0) | (data[1] == 2 ? 1 << 19 : 0);
+                int bits = ReadInt32(status, 1) & ~(3 << 18 | 1 << 6) | (data[1] >= 1 ? 1 << 18 : 0) | (data[1] == 2 ? 1 << 19 : 0)
+                    | (m_Locked.Contains(id) ? 1 << 6 : 0);
                 Array.Copy(Int32Bytes(bits), 0, status, 1, 4);
                 m_Values[(dest, LAMP_CMD, SUB_STATUS, id)] = status;
                 Send(CLASS_EVENT, LAMP_CMD, 4, pid, status);
             }
-            else if (cmdNr == SERVO_CMD && readSub == SUB_PARAM)
+            // a servo speed's reply says settled when the speed is 0
+            Send(CLASS_ACK, (short)cmdNr, (short)sub, pid, new byte[] { id, 0, 0, (byte)(cmdNr == SERVO_CMD && readSub == SUB_PARAM && stop ? 0xF0 : 0x00), 0 });
+        }
+
+        /// <summary>Marks a part locked or free; its held status words carry bit 6 while it is locked.</summary>
+        private void SetLocked(int id, bool locked)
+        {
+            if (locked) m_Locked.Add(id); else m_Locked.Remove(id);
+            foreach ((int, int, int, int) key in new List<(int, int, int, int)>(m_Values.Keys))
             {
-                // servo speed: the move reply, settled when the speed is 0
-                bool stopped = ReadInt16(data, 1) == 0;
-                Send(CLASS_ACK, SERVO_CMD, (short)sub, pid, new byte[] { id, 0, 0, (byte)(stopped ? 0xF0 : 0x00), 0 });
-                return;
+                if (key.Item3 == SUB_STATUS && key.Item4 == id && m_Values[key] is byte[] status && status.Length >= 5)
+                {
+                    status = (byte[])status.Clone();
+                    Array.Copy(Int32Bytes(ReadInt32(status, 1) & ~(1 << 6) | (locked ? 1 << 6 : 0)), 0, status, 1, 4);
+                    m_Values[key] = status;
+                }
             }
-            Send(CLASS_ACK, (short)cmdNr, (short)sub, pid, new byte[] { id, 0, 0, 0, 0 });
         }
 
         /// <summary>The value held for a read, else the one of a simulated component.</summary>

@@ -80,10 +80,14 @@ namespace MTBCtrlCan29Stands.Tests
         {
             using var s = new StandFixture();
             var lamp = Lamp(s);
+            s.Root.MTBClientMgr.Login("Other");
+            Assert.True(lamp.Lock(C));
             Assert.True(lamp.SetPosition(C, 16000, Sync, 2000));
             Assert.False(lamp.IsBusy);
             Assert.Equal(16000, lamp.ReadPosition());
             Assert.True(lamp.SetOnOff(C, On, Sync, 2000));
+            Assert.True(lamp.IsLockedForClient(C));   // the stand's status word keeps the lock
+            Assert.Throws<MTBException>(() => lamp.SetOnOff("Other", Off, Sync, 2000));
             Assert.Equal((On, Off), (lamp.GetOnOff(), lamp.Get3200K()));
             Assert.True(lamp.Set3200K(C, On, Sync, 2000));
             Assert.Equal((On, On), (lamp.GetOnOff(), lamp.Get3200K()));
@@ -206,9 +210,13 @@ namespace MTBCtrlCan29Stands.Tests
             Assert.Equal(speed ? 50 : 0, focus.ReadContinualSpeed());
             Assert.Equal(speed ? 20 : 0, focus.ReadContinualAcceleration());
             Assert.Equal(fastest, MoveModeByte(s, focus, Fastest | NoOptimization));
+            int settled = 0;
+            focus.MTBPositionSettledEvent += p => Interlocked.Increment(ref settled);
+            Assert.True(focus.Move(C, 100));
             Assert.True(focus.Stop(C));
+            Wait(() => !focus.IsBusy && settled > 0);
             Assert.Equal(stopMessage, Held(s, 0xA3, 0, 7) != null);
-            Assert.Equal(!stopMessage, Held(s, 0xA3, 0x20, 7) != null);   // else a move of 0
+            Assert.Equal(stopMessage ? 100 : 0, MTBTool.ConvertCan29Long(Held(s, 0xA3, 0x20, 7), 1));   // else a move of 0
             float version = focus.ApplicationVersion;
             s.Stand.SetText(29, 2, 1, "3.1000");
             Assert.Equal(version, focus.ApplicationVersion);   // read once
@@ -286,6 +294,8 @@ namespace MTBCtrlCan29Stands.Tests
             Assert.True(Axis(s, "X").SetPosition(C, 1200, Sync | SetAbsolute, 2000));
             Wait(() => settled > 0 && !stage.IsBusy);
             Assert.Equal(1200, Axis(s, "X").ReadPosition());
+            Assert.True(Axis(s, "X").SetPosition(C, 3000, Sync | SetRelative, 2000));
+            Assert.Equal(4200, Axis(s, "X").ReadPosition());
         }
 
         [Theory]

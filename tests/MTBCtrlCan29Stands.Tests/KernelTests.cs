@@ -145,9 +145,9 @@ namespace MTBCtrlCan29Stands.Tests
         }
 
         [Theory]
-        [InlineData("MTBReflectorChanger")]
-        [InlineData("MTBStageAxisX")]   // a stage part: the lock goes to the stand's BIOS as well
-        public void LoggedInClientLocksAndUnlocksAPart(string name)
+        [InlineData("MTBReflectorChanger", false)]   // locked at the stand only by its next command
+        [InlineData("MTBStageAxisX", true)]   // a stage part: the lock goes to the stand's BIOS as well
+        public void LoggedInClientLocksAndUnlocksAPart(string name, bool atTheStand)
         {
             using (StandFixture stand = new StandFixture())
             {
@@ -155,7 +155,10 @@ namespace MTBCtrlCan29Stands.Tests
                 Assert.True(part.Lock(StandFixture.Client));
                 Assert.True(part.IsLockedForClient(StandFixture.Client));
                 Assert.False(part.Lock(StandFixture.Client));
-                Assert.True(part.Unlock(StandFixture.Client));
+                Assert.True(part.StartMonitoring(StandFixture.Client));   // reads the stand's status word
+                Assert.Equal(atTheStand, part.Unlock(StandFixture.Client));
+                Assert.False(part.IsLocked);
+                Assert.True(part.StartMonitoring(StandFixture.Client));
                 Assert.False(part.IsLocked);
             }
         }
