@@ -39,8 +39,6 @@ namespace CZCANSRVLib
         private readonly Dictionary<(int, int, int, int), object> m_Values = new Dictionary<(int, int, int, int), object>();
         // descriptor message [id hi, id lo, entry, type, value...] by (id, entry)
         private readonly Dictionary<(int, int), byte[]> m_Descriptors = new Dictionary<(int, int), byte[]>();
-        // CAN ids of the parts locked at the stand
-        private readonly HashSet<int> m_Locked = new HashSet<int>();
         #endregion
 
         #region Constructor and properties
@@ -192,8 +190,7 @@ namespace CZCANSRVLib
                 // lamp parameter p: 0 off, 1 on, 2 on + 3200K; kept in status bits 18 and 19
                 byte[] status = (byte[])((Get(dest, LAMP_CMD, SUB_STATUS, id) as byte[]) ?? new byte[5]).Clone();
                 status[0] = id;
-                int bits = ReadInt32(status, 1) & ~(3 << 18 | 1 << 6) | (data[1] >= 1 ? 1 << 18 : 0) | (data[1] == 2 ? 1 << 19 : 0)
-                    | (m_Locked.Contains(id) ? 1 << 6 : 0);
+                int bits = ReadInt32(status, 1) & ~(3 << 18) | (data[1] >= 1 ? 1 << 18 : 0) | (data[1] == 2 ? 1 << 19 : 0);
                 Array.Copy(Int32Bytes(bits), 0, status, 1, 4);
                 m_Values[(dest, LAMP_CMD, SUB_STATUS, id)] = status;
                 Send(CLASS_EVENT, LAMP_CMD, 4, pid, status);
@@ -202,10 +199,9 @@ namespace CZCANSRVLib
             Send(CLASS_ACK, (short)cmdNr, (short)sub, pid, new byte[] { id, 0, 0, (byte)(cmdNr == SERVO_CMD && readSub == SUB_PARAM && stop ? 0xF0 : 0x00), 0 });
         }
 
-        /// <summary>Marks a part locked or free; its held status words carry bit 6 while it is locked.</summary>
+        /// <summary>Marks a part locked or free at the stand: bit 6 of its held status words.</summary>
         private void SetLocked(int id, bool locked)
         {
-            if (locked) m_Locked.Add(id); else m_Locked.Remove(id);
             foreach ((int, int, int, int) key in new List<(int, int, int, int)>(m_Values.Keys))
             {
                 if (key.Item3 == SUB_STATUS && key.Item4 == id && m_Values[key] is byte[] status && status.Length >= 5)
