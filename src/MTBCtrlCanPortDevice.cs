@@ -80,7 +80,7 @@ namespace ZENLELIO.MTB.MicControl
             if (message == null || (bytes != null && bytes.Length == 0))
                 message = DBNull.Value;
 
-            foreach (MTBCtrlComponent component in m_Root.Components.ToArray())
+            foreach (MTBCtrlComponent component in m_Root.Components)
             {
                 try
                 {

@@ -69,11 +69,12 @@ namespace ZENLELIO.MTB.MicControl
         }
 
         /// <summary>
-        /// The configured components, in configuration order.
+        /// A copy of the configured components, in configuration order; the port's thread reads it
+        /// while the start adds to and the stop clears the list.
         /// </summary>
-        internal List<MTBCtrlComponent> Components
+        internal MTBCtrlComponent[] Components
         {
-            get { return m_Components; }
+            get { lock (m_Components) return m_Components.ToArray(); }
         }
         #endregion
 
@@ -115,7 +116,8 @@ namespace ZENLELIO.MTB.MicControl
 
                 MTBCtrlComponent component = create(m_Device, componentNode);
                 component.InitFromXML(componentNode, null);
-                m_Components.Add(component);
+                lock (m_Components)
+                    m_Components.Add(component);
             }
 
             foreach (MTBCtrlComponent component in m_Components)
@@ -148,7 +150,8 @@ namespace ZENLELIO.MTB.MicControl
             m_Configuration.IsInitialized = false;
             for (int i = m_Components.Count - 1; i >= 0; i--)
                 m_Components[i].Dispose();
-            m_Components.Clear();
+            lock (m_Components)
+                m_Components.Clear();
             if (m_Device != null)
                 m_Device.Dispose();
         }

@@ -32,12 +32,12 @@ namespace ZENLELIO.MTB.MicControl
 		public event MTBObjectiveProtectionChangedHandler MTBObjectiveProtectionChangedEvent;
 
 		/// <summary>
-		/// Raises the changed event, then keeps the state.
+		/// Keeps the state, then raises the changed event.
 		/// </summary>
 		protected void OnObjectiveProtectionChanged(bool locked)
 		{
-			AsyncHelper.FireEvent(m_OwnerMicroscopeManager.Name, MTBObjectiveProtectionChangedEvent, locked);
 			m_IsActive = locked;
+			AsyncHelper.FireEvent(m_OwnerMicroscopeManager.Name, MTBObjectiveProtectionChangedEvent, locked);
 		}
 
 		#endregion

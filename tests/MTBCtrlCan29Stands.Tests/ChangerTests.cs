@@ -216,9 +216,8 @@ namespace MTBCtrlCan29Stands.Tests
                 Descriptor(stand, 0x1410, 0x23, FLOAT, 0.9f);
                 Descriptor(stand, 0x1410, 0x27, CHAR, "Objective.900050-0000-000");
 
-                Wait(() => objectives.GetElement(2).ID == "Objective.900050-0000-000");
+                Wait(() => objectives.GetElement(2).ID == "Objective.900050-0000-000" && Math.Abs(objectives.TotalMagnification - 50) < 1e-3);
                 Assert.Equal("Plan 50x/0.9", objectives.GetElement(2).Name);
-                Assert.Equal(50, objectives.TotalMagnification, 3);
                 Assert.Equal(0.9, objectives.TotalAperture, 3);
             }
         }

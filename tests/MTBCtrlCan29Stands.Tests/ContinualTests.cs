@@ -259,8 +259,7 @@ namespace MTBCtrlCan29Stands.Tests
             Status(s, 0xA3, 7, Motorized | bits);
             Wait(() => focus.GetLoadWork() == loadWork && focus.IsOnSWLimit == sw && focus.IsOnHWLimit == hw);
             Status(s, 0xA3, 7, Motorized);
-            Wait(() => events.Count >= 6);
-            Assert.Equal((MTBLoadWorkPosition.NoLoadWork, MTBLimits.NoLimit, MTBLimits.NoLimit), (focus.GetLoadWork(), focus.IsOnSWLimit, focus.IsOnHWLimit));
+            Wait(() => events.Count >= 6 && (focus.GetLoadWork(), focus.IsOnSWLimit, focus.IsOnHWLimit) == (MTBLoadWorkPosition.NoLoadWork, MTBLimits.NoLimit, MTBLimits.NoLimit));
             foreach (var expected in new[] { ("lw", true, (int)loadWork), ("sw", true, (int)sw), ("hw", true, (int)hw),
                                               ("lw", true, 0), ("sw", false, (int)sw), ("hw", false, (int)hw) })
                 Assert.Contains(expected, events);

@@ -214,10 +214,10 @@ namespace MTBCtrlCan29Stands.Tests
                 short pid = pids.RequestID(60000, null, "A", 4);   // a set position to 4 waiting for its ack
 
                 stand.Stand.Send(8, 0xA1, 1, pid, new byte[] { 3, 0, 0, 0, error });
-                Assert.True(StandFixture.WaitFor(() => code.HasValue));
+                // the PID is released after the error is raised
+                Assert.True(StandFixture.WaitFor(() => code.HasValue && pids.GetTag(pid) == null));
                 Assert.Equal(expected, code.Value);
                 Assert.Contains(text, message);
-                Assert.Null(pids.GetTag(pid));
             }
         }
     }

@@ -134,9 +134,10 @@ namespace MTBCtrlCan29Stands.Tests
                 m.SetLoadWorkCouplingOnOff(Client, On);
                 m.SetDazzleProtectionOnOff(Client, On);
 
-                Assert.True(WaitFor(() => seen.Count == 5 && seen.Values.All(v => v == On)));
-                Assert.All(new[] { m.GetParfocalCorrectionOnOff(), m.GetParcentralCorrectionOnOff(), m.GetParcentralCorrectionSilentModeOnOff(),
-                    m.GetLoadWorkCouplingOnOff(), m.GetDazzleProtectionOnOff() }, v => Assert.Equal(On, v));
+                // the driver raises each event before it keeps the value
+                Assert.True(WaitFor(() => seen.Count == 5 && seen.Values.All(v => v == On)
+                    && new[] { m.GetParfocalCorrectionOnOff(), m.GetParcentralCorrectionOnOff(), m.GetParcentralCorrectionSilentModeOnOff(),
+                    m.GetLoadWorkCouplingOnOff(), m.GetDazzleProtectionOnOff() }.All(v => v == On)));
                 Assert.All(new[] { Entry(s, Focus, 0x40), Entry(s, Focus, 0x90), Entry(s, Focus, 0x8F), Entry(s, Focus, 0x31), Entry(s, Light, 0x11) },
                     v => Assert.Equal((byte)1, v));
             }
@@ -244,13 +245,12 @@ namespace MTBCtrlCan29Stands.Tests
                 m.SetContrastManagerContrastMethod(Client, method);
                 Assert.True(((MTBCtrlCanPortDevice)s.Root.Device).CanPort.SendReadCan29Msg(Node, 16, 24, 0xA0, 0x31, (byte)0, out object answer, 0));
                 Assert.Equal(mask, MTBTool.ConvertCan29Long((byte[])answer, 1));
-                Assert.True(WaitFor(() => seen.TryGetValue("method", out var v) && v == method));
-                Assert.Equal(method, m.GetContrastManagerContrastMethod());
+                // the driver raises the event before it keeps the method
+                Assert.True(WaitFor(() => seen.TryGetValue("method", out var v) && v == method && m.GetContrastManagerContrastMethod() == method));
 
                 // one of the stand's bits of the method is enough
                 s.Stand.Send(7, 0xA0, 0x30, 0, MTBTool.ConvertCan29Data((byte)0, mask & -mask));
-                Assert.True(WaitFor(() => seen.TryGetValue("methods", out var v) && v == method));
-                Assert.Equal(method, m.GetContrastManagerContrastMethods());
+                Assert.True(WaitFor(() => seen.TryGetValue("methods", out var v) && v == method && m.GetContrastManagerContrastMethods() == method));
             }
         }
 
