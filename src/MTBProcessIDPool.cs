@@ -70,14 +70,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public void ReleaseID(short PID)
         {
-            PIDEntry entry;
-            lock (m_Entries)
-            {
-                if (!m_Entries.TryGetValue(PID, out entry))
-                    return;
-                m_Entries.Remove(PID);
-            }
-            entry.Timer.Dispose();
+            Remove(PID);
         }
 
         /// <summary>
@@ -124,18 +117,26 @@ namespace ZENLELIO.MTB.MicControl
 
         private void OnTimeout(object state)
         {
-            short pid = (short)state;
-            PIDEntry entry;
             // released first, so the callback sees the PID no longer outstanding
+            PIDEntry entry = Remove((short)state);
+            if (entry != null && entry.TimeoutCallback != null)
+                entry.TimeoutCallback();
+        }
+
+        /// <summary>
+        /// Takes the PID's entry out and cancels its timer; null for a PID not outstanding.
+        /// </summary>
+        private PIDEntry Remove(short PID)
+        {
+            PIDEntry entry;
             lock (m_Entries)
             {
-                if (!m_Entries.TryGetValue(pid, out entry))
-                    return;
-                m_Entries.Remove(pid);
+                if (!m_Entries.TryGetValue(PID, out entry))
+                    return null;
+                m_Entries.Remove(PID);
             }
             entry.Timer.Dispose();
-            if (entry.TimeoutCallback != null)
-                entry.TimeoutCallback();
+            return entry;
         }
     }
 }
