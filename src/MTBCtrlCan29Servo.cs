@@ -26,8 +26,8 @@ namespace ZENLELIO.MTB.MicControl
 			if (m_Speed != 0)
 				return;
 
-			m_SettledEvent.Set();
 			m_Device.UpdateComponentIsBusy(m_ID, BusyState.Idle);
+			m_SettledEvent.Set();
 		}
 	}
 }

@@ -286,7 +286,7 @@ namespace ZENLELIO.MTB.MicControl
 			// request sub-command. The PID is released if the send fails, so it does not leak.
 			if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.CZCOM_MSG_TYPE_DATA,
 				(short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (int)NodeAddress.MainCtrl, 25,
-                (int)Command.Read.SelectedPosition_Can29Stands_Changer, (short)(m_IsLocked ? 17 : (int)SubCommand.AccessRequest), pid, msgBytes))
+                (int)Command.Write.GotoPosition_Can29Stands_Changer, (short)(m_IsLocked ? 17 : (int)SubCommand.AccessRequest), pid, msgBytes))
 			{
 				((MTBCtrlCanPortDevice)m_Device).CanProcIDs.ReleaseID(pid);
 				return false;

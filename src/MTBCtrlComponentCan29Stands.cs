@@ -310,7 +310,11 @@ namespace ZENLELIO.MTB.MicControl
 
                 // Enumerate samples
                 if (!((MTBCtrlCan29Device)m_MTBCtrlComponent.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ_MULTIPLE, m_CmdNr, DEVICE_CMD_SAMPLES, dummyVal, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
+                {
+                    m_MTBCtrlComponent.ConfigurationHasChanged = true;
+                    m_MTBCtrlComponent.TraceConfigChanged("Communication error", "", "");
                     return false;
+                }
 
                 Object[] oReturnSamples = (Object[])oReturn;
                 Double[] nativeArray = new Double[oReturnSamples.Length];

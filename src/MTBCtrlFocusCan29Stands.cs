@@ -308,7 +308,8 @@ namespace ZENLELIO.MTB.MicControl
             if (m_ApplicationVersion > 3.0f)
             {
                 // The timeout callback also sets m_StoppedEvent, so the wait below ends even if
-                // the acknowledgement is lost.
+                // the acknowledgement is lost. A late signal of an earlier stop is cleared first.
+                m_StoppedEvent.Reset();
                 short PID = ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.RequestID(m_SyncTimeout, new ProcessIDTimeoutFunc(OnStopCompleted), m_ID, null);
                 // Payload is the CAN ID followed by a zero byte. If sending fails, the process ID
                 // is released here because no acknowledgement will come.

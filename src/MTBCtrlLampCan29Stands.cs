@@ -267,9 +267,9 @@ namespace ZENLELIO.MTB.MicControl
                     m_BaseCan29StandsComponent.ProcessStatus(maxPos, false);
                 }
                 
-                // Runs even if an earlier read failed. Its result alone decides whether a
-                // communication error is reported.
-                ok = m_BaseCan29StandsComponent.InitUnits();
+                // Runs even if an earlier read failed. Either failure is reported as a
+                // communication error.
+                ok &= m_BaseCan29StandsComponent.InitUnits();
 
                 if (!ok) 
                 {

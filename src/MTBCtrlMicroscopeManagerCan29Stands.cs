@@ -249,7 +249,7 @@ namespace ZENLELIO.MTB.MicControl
         }
         public override bool InitFromHardware()
         {
-            base.InitFromHardware();
+            if (!base.InitFromHardware()) return false;
 
             // we want to monitor certain status changes in the microscope, 
             // so we register the client for monitoring

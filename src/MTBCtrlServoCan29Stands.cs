@@ -146,13 +146,13 @@ namespace ZENLELIO.MTB.MicControl
                         case MTBCanInterface.CmdReturnMVPos:
                         case MTBCanInterface.CmdReturnMVSpeed:
                             // A nonzero upper nibble in byte 3 ends the move right away: the
-                            // settled event is signalled and the component goes idle. Otherwise
+                            // component goes idle and the settled event is signalled. Otherwise
                             // settling is left to the base class. Payloads of 3 bytes or less take
                             // the base path.
                             if (data.Length > 3 && (data[3] & 0xF0) > 0)
                             {
-                                m_SettledEvent.Set();
                                 m_Device.UpdateComponentIsBusy(m_ID, BusyState.Idle);
+                                m_SettledEvent.Set();
                             }
                             else
                             {

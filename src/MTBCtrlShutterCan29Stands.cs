@@ -47,10 +47,10 @@ namespace ZENLELIO.MTB.MicControl
 			if ((mode & MTBCmdSetModes.Sync) == MTBCmdSetModes.Sync)
 			{
 				// exposeTime is in milliseconds. Multiplying by 10000 converts it to 100 ns ticks
-				// (for example, 50 ms gives 500000 ticks). Very large values overflow an int.
-				exposeTime *= 10000;
+				// (for example, 50 ms gives 500000 ticks), counted as a long so it cannot overflow.
+				long exposeTicks = exposeTime * 10000L;
 				DateTime startTime = DateTime.UtcNow;
-				while ((DateTime.UtcNow - startTime).Ticks < exposeTime)
+				while ((DateTime.UtcNow - startTime).Ticks < exposeTicks)
 				{
 					Thread.Sleep(10);
 				}
@@ -80,9 +80,9 @@ namespace ZENLELIO.MTB.MicControl
 				Thread.Sleep(10);
 			}
 
-			exposeTime *= 10000;
+			long exposeTicks = exposeTime * 10000L;
 			DateTime startTime = DateTime.UtcNow;
-			while ((DateTime.UtcNow - startTime).Ticks < exposeTime)
+			while ((DateTime.UtcNow - startTime).Ticks < exposeTicks)
 			{
 				Thread.Sleep(10);
 			}

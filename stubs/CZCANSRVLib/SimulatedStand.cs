@@ -21,6 +21,7 @@ namespace CZCANSRVLib
         private const int CLASS_EVENT = 7;
         private const int CLASS_ACK = 8;
         private const int BIOS_CMD = 0xA0;
+        private const int CHANGER_CMD = 0xA1;
         private const int LAMP_CMD = 0xA2;
         private const int AXIS_CMD = 0xA3;
         private const int SERVO_CMD = 0xA4;
@@ -111,6 +112,8 @@ namespace CZCANSRVLib
             lock (m_Lock)
             {
                 result = null;
+                if (cmdNr == CHANGER_CMD && cmdClass == MSG_WRITE)
+                    cmdClass = MSG_READ;   // the changers' channel only reads: a goto comes on BIOS_CMD
                 if (cmdClass == MSG_WRITE || cmdClass == MSG_WRITE_NC)
                 {
                     Write(dest, cmdClass, cmdNr, sub, pid, data);
@@ -154,6 +157,8 @@ namespace CZCANSRVLib
             }
             if (cmdNr == BIOS_CMD && sub == 68)   // renew lock
                 return;
+            if (cmdNr == BIOS_CMD && readSub == 1)   // a changer's goto, kept and reported on its channel
+                cmdNr = CHANGER_CMD;
 
             // a part's command with its locked sub (sub | 0x10) locks it, the plain sub frees it
             if (cmdNr >= BIOS_CMD && cmdNr <= SERVO_CMD && (readSub == 1 || readSub >= SUB_PARAM && readSub <= 0x22))
@@ -179,7 +184,7 @@ namespace CZCANSRVLib
         {
             byte id = data.Length > 0 ? data[0] : (byte)0;
 
-            if (readSub == 1 && cmdNr >= 0xA1 && cmdNr <= SERVO_CMD)
+            if (readSub == 1 && cmdNr >= CHANGER_CMD && cmdNr <= SERVO_CMD)
             {
                 // position set: positions, then settled
                 Send(CLASS_EVENT, (short)cmdNr, 2, pid, data);
