@@ -66,7 +66,7 @@ namespace ZENLELIO.MTB.MicControl
             // Payload is the part's CAN ID followed by 1 to switch monitoring on. The same payload
             // goes out twice, first with the general monitoring command and then with the drive
             // command.
-            byte[] data = { (byte)m_MTBCtrlComponent.CanID, (byte)1 };
+            byte[] data = { (byte)m_MTBCtrlComponent.CanID, 1 };
             ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendMessage(CZCANSRVLib.CZCom_MessageType.SendMsg, (short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_MONITORING, m_CmdNr, DEVICE_CMD_MONITORING, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, data);
             // Only the result of the second send is returned. A failure of the first send is not
             // reported.
@@ -77,7 +77,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             // Same two sends as StartMonitoring, with 0 as the second byte to switch monitoring
             // off.
-            byte[] data = { (byte)m_MTBCtrlComponent.CanID, (byte)0 };
+            byte[] data = { (byte)m_MTBCtrlComponent.CanID, 0 };
             ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendMessage(CZCANSRVLib.CZCom_MessageType.SendMsg, (short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_MONITORING, m_CmdNr, DEVICE_CMD_MONITORING, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, data);
             return ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendMessage(CZCANSRVLib.CZCom_MessageType.SendMsg, (short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_MONITORING, m_CmdNr, DEVICE_CMD_MONITORING_DRIVE, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, data);
         }
@@ -223,8 +223,8 @@ namespace ZENLELIO.MTB.MicControl
         {
             status = 0;
             object oReturn;
-            byte[] dummyVal = new byte[] { (byte)m_MTBCtrlComponent.CanID };
-            if (!((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ, m_CmdNr, DEVICE_CMD_STATUS, dummyVal, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
+            byte[] requestData = new byte[] { (byte)m_MTBCtrlComponent.CanID };
+            if (!((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ, m_CmdNr, DEVICE_CMD_STATUS, requestData, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
                 return false;
             // Byte 0 of the reply is skipped, and the value is read from byte 1 on.
             status = MTBTool.ConvertCan29Long((byte[])oReturn, 1);
@@ -237,8 +237,8 @@ namespace ZENLELIO.MTB.MicControl
         {
             status = 0;
             object oReturn;
-            byte[] dummyVal = new byte[] { (byte)m_MTBCtrlComponent.CanID };
-            if (!((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ, m_CmdNr, DEVICE_CMD_MONITORING, dummyVal, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
+            byte[] requestData = new byte[] { (byte)m_MTBCtrlComponent.CanID };
+            if (!((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ, m_CmdNr, DEVICE_CMD_MONITORING, requestData, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
                 return false;
             // Only reply byte 1 is used as the monitoring state.
             status = ((Byte[])oReturn)[1];
@@ -259,10 +259,10 @@ namespace ZENLELIO.MTB.MicControl
             MTBCtrlAxis axis = continual as MTBCtrlAxis;
             bool isAxis = axis != null;
 
-            byte[] dummyVal = new byte[] { (byte)m_MTBCtrlComponent.CanID };
+            byte[] requestData = new byte[] { (byte)m_MTBCtrlComponent.CanID };
 
             //Read AD deviation
-            if (!((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ, m_CmdNr, DEVICE_CMD_AD_DEVIATION, dummyVal, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
+            if (!((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ, m_CmdNr, DEVICE_CMD_AD_DEVIATION, requestData, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
             {
                 // A failed read is treated as a configuration change so that callers will not
                 // trust cached data.
@@ -286,7 +286,7 @@ namespace ZENLELIO.MTB.MicControl
             }
 
             // Enumerate units:
-            if (!((MTBCtrlCan29Device)m_MTBCtrlComponent.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ_MULTIPLE, m_CmdNr, DEVICE_CMD_UNITS, dummyVal, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
+            if (!((MTBCtrlCan29Device)m_MTBCtrlComponent.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ_MULTIPLE, m_CmdNr, DEVICE_CMD_UNITS, requestData, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
             {
                 m_MTBCtrlComponent.ConfigurationHasChanged = true;
                 m_MTBCtrlComponent.TraceConfigChanged("Communication error", "", "");
@@ -306,10 +306,10 @@ namespace ZENLELIO.MTB.MicControl
                     continue;
 
                 // The sample request carries the part's CAN ID together with the unit name.
-                dummyVal = MTBTool.ConvertCan29Data((byte)m_MTBCtrlComponent.CanID, unitKey);
+                requestData = MTBTool.ConvertCan29Data((byte)m_MTBCtrlComponent.CanID, unitKey);
 
                 // Enumerate samples
-                if (!((MTBCtrlCan29Device)m_MTBCtrlComponent.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ_MULTIPLE, m_CmdNr, DEVICE_CMD_SAMPLES, dummyVal, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
+                if (!((MTBCtrlCan29Device)m_MTBCtrlComponent.Device).SendReadMultipleCan29Msg((short)((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanNodeAddress, CONTROLLER_NODE_ADR, MSG_READ_MULTIPLE, m_CmdNr, DEVICE_CMD_SAMPLES, requestData, out oReturn, ((MTBCtrlCanPortDevice)m_MTBCtrlComponent.Device).CanProcID, 0))
                 {
                     m_MTBCtrlComponent.ConfigurationHasChanged = true;
                     m_MTBCtrlComponent.TraceConfigChanged("Communication error", "", "");
@@ -332,7 +332,7 @@ namespace ZENLELIO.MTB.MicControl
                     }
                     else
                     {   //lamp pos (data = Format, Position[], Position InUnit)
-                        nativeArray[i] = (Double)MTBTool.ConvertCan29Short(data, 1);
+                        nativeArray[i] = MTBTool.ConvertCan29Short(data, 1);
                         unitArray[i] = Math.Round(MTBTool.ConvertCan29Float(data, 3), 6);
                     }
                 }
@@ -391,7 +391,7 @@ namespace ZENLELIO.MTB.MicControl
                 if (alsoSettled && (((status >> 5) & 1) == 1))
                 {
                     changer.SettledEvent.Set();
-                    changer.UpdateSettled((int)changer.Position);
+                    changer.UpdateSettled(changer.Position);
                 }
             }
             if (m_MTBCtrlComponent is MTBCtrlContinual)
@@ -407,15 +407,15 @@ namespace ZENLELIO.MTB.MicControl
             if (m_MTBCtrlComponent is MTBCtrlLamp)
             {
                 MTBCtrlLamp lamp = (MTBCtrlLamp)m_MTBCtrlComponent;
-                bool boolTmp;
+                bool isOn;
                 //LampSetting On/Off/Stand By
-                boolTmp = (((status >> 18) & 1) == 1);
-                lamp.OnOnOffChanged(boolTmp ? MTBOnOff.On : MTBOnOff.Off);
-                lamp.OnOff = boolTmp ? MTBOnOff.On : MTBOnOff.Off;
+                isOn = (((status >> 18) & 1) == 1);
+                lamp.OnOnOffChanged(isOn ? MTBOnOff.On : MTBOnOff.Off);
+                lamp.OnOff = isOn ? MTBOnOff.On : MTBOnOff.Off;
                 //LampSetting W_3200K
-                boolTmp = (((status >> 19) & 1) == 1);
-                lamp.On3200KChanged(boolTmp ? MTBOnOff.On : MTBOnOff.Off);
-                lamp._3200K = boolTmp ? MTBOnOff.On : MTBOnOff.Off;
+                isOn = (((status >> 19) & 1) == 1);
+                lamp.On3200KChanged(isOn ? MTBOnOff.On : MTBOnOff.Off);
+                lamp._3200K = isOn ? MTBOnOff.On : MTBOnOff.Off;
             }
             if (m_MTBCtrlComponent is MTBCtrlAxis)
             {
@@ -476,8 +476,7 @@ namespace ZENLELIO.MTB.MicControl
                     axis.IsOnHWLimit = MTBLimits.NoLimit;
                 }
 
-                Boolean oilStopActive = (((status >> 16) & 1) == 1);
-                axis.SetOilStopActive(oilStopActive);
+                axis.SetOilStopActive(((status >> 16) & 1) == 1);
 
                 if (m_MTBCtrlComponent is MTBCtrlFocusCan29Stands)
                 {
@@ -524,7 +523,7 @@ namespace ZENLELIO.MTB.MicControl
                         break;
                 }
 
-                this.m_MTBCtrlComponent.OnMTBError(errCode, msg.ToString());
+                this.m_MTBCtrlComponent.OnMTBError(errCode, msg);
             }
             catch
             {	//OnError must not fail
