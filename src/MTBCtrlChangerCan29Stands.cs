@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using log4net;
 using CZCANSRVLib;
+using MTBKernelCan29;
 
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.MicControl.Simulation;
@@ -61,7 +62,7 @@ namespace ZENLELIO.MTB.MicControl
 			// check message type and command 
 			if ((msgBytes[0] != m_CanID && msgBytes[0] != (byte)CanDevices.SendToAll && msgBytes[0] != (byte)CanDevices.SendToCannonical)
 				||  msgType != CZCom_MessageType.CZCOM_MSG_TYPE_DATA
-				||  sourceAddr != (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress
+				||  sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress
                 || (cmdNr !=  (int)Command.Read.SelectedPosition_Can29Stands_Changer  &&  cmdNr !=  (int)Command.Write.GotoPosition_Can29Stands_Changer) )
                 return;
             // Broadcasts to the canonical address only matter to this changer for write commands,
@@ -97,8 +98,7 @@ namespace ZENLELIO.MTB.MicControl
 							// Busy is cleared here only when no write is in flight. A pending
 							// write clears busy through OnCompleted once its response or error
 							// code arrives.
-							Int16 status = MTBTool.ConvertCan29Short(msgBytes, (int)PostionReached.Status);
-							UpdateSettled(status);
+							UpdateSettled(MTBTool.ConvertCan29Short(msgBytes, (int)PostionReached.Status));
 							if ((m_IsBusy & BusyState.WritingIsBusy) == 0)
 								m_Device.UpdateComponentIsBusy(m_ID, BusyState.NotBusy);
 							break;
@@ -107,8 +107,7 @@ namespace ZENLELIO.MTB.MicControl
                         case (short)SubCommand.Status:
                             // Status bits arrive as a 32-bit value. They go to the component
                             // without the initial flag, unlike the first read in StartMonitoring.
-                            int iBits = (int)MTBTool.ConvertCan29Long(msgBytes, (int)StatusMsg.Status);
-                            m_BaseCan29StandsComponent.ProcessStatus(iBits, false);
+                            m_BaseCan29StandsComponent.ProcessStatus(MTBTool.ConvertCan29Long(msgBytes, (int)StatusMsg.Status), false);
                             break;
 					}
 					break;
@@ -145,7 +144,7 @@ namespace ZENLELIO.MTB.MicControl
 				int iValue = 0;
 				object outData;
 				byte[] msgBytes = { (byte)m_CanID };
-				bool ok = ((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
+				bool ok = ((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
 					(int)NodeAddress.MainCtrl, (int)NodeAddress.Motorization, (int)Command.Read.SelectedPosition_Can29Stands_Changer, (int)Command.Read.MaxPositionValue_Can29Stands_Changer, msgBytes, out outData,
 					((MTBCtrlCanPortDevice)m_Device).CanProcID, 0);
 
@@ -273,7 +272,7 @@ namespace ZENLELIO.MTB.MicControl
 
 			m_TargetPosition = newPos;
 
-			OnTargetPositionChanged((short)newPos);
+			OnTargetPositionChanged(newPos);
 
 			// The PID timeout is the caller's timeout, or the sync timeout if none is given, plus
 			// 100. When it expires, OnCompleted still clears busy.
@@ -284,8 +283,8 @@ namespace ZENLELIO.MTB.MicControl
 
 			// The sub-command depends on the lock state: 17 when locked, otherwise the access
 			// request sub-command. The PID is released if the send fails, so it does not leak.
-			if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.CZCOM_MSG_TYPE_DATA,
-				(short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (int)NodeAddress.MainCtrl, 25,
+			if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage(CZCom_MessageType.CZCOM_MSG_TYPE_DATA,
+				(short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (int)NodeAddress.MainCtrl, (short)DLC29Enum.Can29,
                 (int)Command.Write.GotoPosition_Can29Stands_Changer, (short)(m_IsLocked ? 17 : (int)SubCommand.AccessRequest), pid, msgBytes))
 			{
 				((MTBCtrlCanPortDevice)m_Device).CanProcIDs.ReleaseID(pid);
@@ -311,7 +310,7 @@ namespace ZENLELIO.MTB.MicControl
 			object outData;
 			byte[] msgBytes = { (byte)m_CanID };
 			
-			bool ok = ((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
+			bool ok = ((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                 (int)NodeAddress.MainCtrl, (int)NodeAddress.Motorization, (int)Command.Read.SelectedPosition_Can29Stands_Changer, 1, msgBytes, out outData,
 				((MTBCtrlCanPortDevice)m_Device).CanProcID, 0);
 			
