@@ -39,7 +39,7 @@ namespace ZENLELIO.MTB.MicControl
             m_HasStatistics = ReadXmlBool(node, "HasStatistics");
             // Set after the base call so that it replaces whatever the XML set for the BIOS node
             // address.
-            m_CanBIOSNodeAddress = 0x15;
+            m_CanBIOSNodeAddress = (int)MTBServices.CanNode.BIOS;
         }
 
         public override string GetSerialNumber()
@@ -86,7 +86,7 @@ namespace ZENLELIO.MTB.MicControl
                 return retVal;
 
             Object oReturn;
-            if (!this.SendReadMultipleCan29Msg((short)MTBServices.CanNode.BIOS, (short)MTBApi.MTBCanPortDevice.CONTROLLER_NODE_ADR, (short)MTBApi.MTBDeviceBase.DEVICE_MT_ID, (short)MTBCanPortDevice.DEVICE_GET_STATISTICS, 0x70, null, out oReturn, this.m_CanProcID, 0))
+            if (!this.SendReadMultipleCan29Msg((short)MTBServices.CanNode.BIOS, MTBApi.MTBCanPortDevice.CONTROLLER_NODE_ADR, MTBApi.MTBDeviceBase.DEVICE_MT_ID, MTBCanPortDevice.DEVICE_GET_STATISTICS, 0x70, null, out oReturn, this.m_CanProcID, 0))
                 return retVal;
 
             Object[] oReturnArray = (Object[])oReturn;
@@ -102,7 +102,7 @@ namespace ZENLELIO.MTB.MicControl
                 param.ParameterValue = MTBTool.ConvertCan29ULong((Byte[])oReturnArray[n], 12);
                 param.ParameterLimit = MTBTool.ConvertCan29ULong((Byte[])oReturnArray[n], 16);
                 param.ParameterDescription = MTBTool.ConvertCan29String((Byte[])oReturnArray[n], 20);
-                ((List<StatisticsParameter>)retVal).Add(param);
+                retVal.Add(param);
             }
             return retVal;
         }
