@@ -154,7 +154,7 @@ namespace ZENLELIO.MTB.MicControl
 
 		protected bool SendMessage(short cmdClass, short cmdNr, short cmdSubNr, short PID, object data)
 		{
-			return ((IPort)Port.CanPort).SendMessage(CZCom_MessageType.CZCOM_NrMsg, (short)Port.CanNodeAddress,
+			return Port.CanPort.SendMessage(CZCom_MessageType.CZCOM_NrMsg, (short)Port.CanNodeAddress,
 				(short)NodeAddressEnum.Master, cmdClass, cmdNr, cmdSubNr, PID, data);
 		}
 
@@ -162,7 +162,7 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			value = 0;
 			object message;
-			if (!((IPort)Port.CanPort).SendReadCan29Msg((short)Port.CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback,
+			if (!Port.CanPort.SendReadCan29Msg((short)Port.CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback,
 					(short)MasterAddressEnum.MSG_ID_TRAXX_1, cmdSubNr, new byte[] { (byte)m_CanID }, out message, Port.CanProcID))
 				return false;
 			value = MTBTool.ConvertCan29Long((byte[])message, 1);
