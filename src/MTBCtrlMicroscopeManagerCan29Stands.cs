@@ -622,7 +622,7 @@ namespace ZENLELIO.MTB.MicControl
                                 {
                                     break;
                                 }
-                                OnMTBKeyFunctionsExecuteEvent((int)data[1]);
+                                OnMTBKeyFunctionsExecuteEvent(data[1]);
                                 break;
                             }
                             #endregion
@@ -935,7 +935,7 @@ namespace ZENLELIO.MTB.MicControl
         /// </summary>
         public override bool StartMonitoring(string clientID)
         {
-            if (!base.StartMonitoring((string)clientID))
+            if (!base.StartMonitoring(clientID))
             {
                 return false;
             }

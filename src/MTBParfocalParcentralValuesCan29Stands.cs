@@ -105,16 +105,16 @@ namespace ZENLELIO.MTB.MicControl
 
 		protected override bool SetValuesCmd(int[] componentPositions, int[] values)
 		{
-			((MTBCtrlDevice)m_OwnerMicroscopeManager.Device).BeginWriteSession("MTBServer");
-			((MTBCtrlDevice)m_OwnerMicroscopeManager.Device).WriteDescriptor("MTBServer", true, 4352, (byte)(65 + componentPositions[0] - 1), values[0]); // -1 = offset because of dummy entry on "hardware" side (first index = 1 )
+			m_OwnerMicroscopeManager.Device.BeginWriteSession("MTBServer");
+			m_OwnerMicroscopeManager.Device.WriteDescriptor("MTBServer", true, 4352, (byte)(65 + componentPositions[0] - 1), values[0]); // -1 = offset because of dummy entry on "hardware" side (first index = 1 )
 			// X and Y (values[1], values[2]) are written only when the stand has centering
 			// correction; otherwise they are dropped.
 			if (m_OwnerMicroscopeManager.HasParcentralCorrection)
 			{
-				((MTBCtrlDevice)m_OwnerMicroscopeManager.Device).WriteDescriptor("MTBServer", true, 4352, (byte)(145 + componentPositions[0] - 1), values[1]); // -1 = offset because of dummy entry on "hardware" side (first index = 1 )
-				((MTBCtrlDevice)m_OwnerMicroscopeManager.Device).WriteDescriptor("MTBServer", true, 4352, (byte)(161 + componentPositions[0] - 1), values[2]); // -1 = offset because of dummy entry on "hardware" side (first index = 1 )
+				m_OwnerMicroscopeManager.Device.WriteDescriptor("MTBServer", true, 4352, (byte)(145 + componentPositions[0] - 1), values[1]); // -1 = offset because of dummy entry on "hardware" side (first index = 1 )
+				m_OwnerMicroscopeManager.Device.WriteDescriptor("MTBServer", true, 4352, (byte)(161 + componentPositions[0] - 1), values[2]); // -1 = offset because of dummy entry on "hardware" side (first index = 1 )
 			}
-			((MTBCtrlDevice)m_OwnerMicroscopeManager.Device).EndWriteSession("MTBServer");
+			m_OwnerMicroscopeManager.Device.EndWriteSession("MTBServer");
 			// All writes fall inside one write session, which is closed after the last descriptor.
 			return true;
 		}
