@@ -106,7 +106,7 @@ namespace ZENLELIO.MTB.MicControl
             byte[] parameters;
 
             // is the eSIOB safety node available
-            parameters = new byte[] { 0x2D };
+            parameters = new byte[] { (byte)SAFETY_NODE_ADDRESS };
             success = ((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                 (Int16)MTBMessageCommandClass.SystemClass, (Int16)MTBMessageCommandClass.ControlClass,
                 (Int16)MTBMessageCanCommands.ControlDescriptor, NODE_STATE_SUBCOMMAND,

@@ -36,7 +36,7 @@ namespace ZENLELIO.MTB.MicControl
 			 && sourceAddr == ((MTBCtrlCanPortDevice)m_OwnerMicroscopeManager.Device).CanNodeAddress)
 			{
 				if (
-						(cmdNr == 160
+						(cmdNr == (short)MTBMessageCanCommands.ControlDescriptor
 						&& cmdClass == 7 && cmdSubNr == 116))
 				{
 					// Byte 1 carries the lock state; any non-zero value counts as locked.
@@ -56,8 +56,8 @@ namespace ZENLELIO.MTB.MicControl
 			//send
 			byte[] send = new byte[1]; // dummy data
 
-			if (!m_OwnerMicroscopeManager.SendReadMessage(24,
-															160,
+			if (!m_OwnerMicroscopeManager.SendReadMessage((short)MTBMessageCommandClass.ControlClass,
+															(short)MTBMessageCanCommands.ControlDescriptor,
 															116,
 															send,
 															out recvData,

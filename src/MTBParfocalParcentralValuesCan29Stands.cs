@@ -32,11 +32,11 @@ namespace ZENLELIO.MTB.MicControl
 
 			if (msgType == CZCom_MessageType.CZCom_MsgType_Event
 			 && sourceAddr == ((MTBCtrlCanPortDevice)m_OwnerMicroscopeManager.Device).CanNodeAddress
-			 && (cmdNr == 21 || cmdNr == 160)
+			 && (cmdNr == 21 || cmdNr == (short)MTBMessageCanCommands.ControlDescriptor)
 			 )
 			{
 				if (cmdClass == 7 && cmdSubNr == 5
-					 && cmdNr == 160)
+					 && cmdNr == (short)MTBMessageCanCommands.ControlDescriptor)
 				{
 					object[] recvData = MTBTool.ConvertCan29Data(data,
 						new Type[] {
