@@ -223,9 +223,9 @@ namespace ZENLELIO.MTB.MicControl
                 return;
             }
 
-            MTBCtrlMicroscopeManagerCan29Stands _toCompare = (MTBCtrlMicroscopeManagerCan29Stands)toCompare;
+            MTBCtrlMicroscopeManagerCan29Stands other = (MTBCtrlMicroscopeManagerCan29Stands)toCompare;
 
-            if (m_LightManagerModes807 != _toCompare.m_LightManagerModes807)
+            if (m_LightManagerModes807 != other.m_LightManagerModes807)
             {
                 ConfigurationHasChanged = true;
             }
@@ -791,7 +791,7 @@ namespace ZENLELIO.MTB.MicControl
                     return MTBLaserSafety.MTB_SAFETY_NOTINTERRUPTABLE;
                 }
             }
-            bool ledgBits = ((statusBits & 0x04000000u) == 0);
+            bool ledgConditionMet = ((statusBits & 0x04000000u) == 0);
 
             switch (m_SafetyVersion)
             {
@@ -803,7 +803,7 @@ namespace ZENLELIO.MTB.MicControl
                                 return (!keySwitchState) ?
                                     MTBLaserSafety.MTB_SAFETY_NOTINTERRUPTABLE : MTBLaserSafety.MTB_SAFETY_INTERRUPTABLE;
                             case (byte)MTBCentralSafetyMode.CentralSafety_Hood:
-                                return (!keySwitchState || !ledgBits) ?
+                                return (!keySwitchState || !ledgConditionMet) ?
                                     MTBLaserSafety.MTB_SAFETY_NOTINTERRUPTABLE : MTBLaserSafety.MTB_SAFETY_INTERRUPTABLE;
                         }
                         // On version 202, a safety mode other than box or hood falls through to
@@ -814,7 +814,7 @@ namespace ZENLELIO.MTB.MicControl
                 case 207:
                 case 208:
                     {
-                        return (!keySwitchState || !ledgBits) ?
+                        return (!keySwitchState || !ledgConditionMet) ?
                             MTBLaserSafety.MTB_SAFETY_NOTINTERRUPTABLE : MTBLaserSafety.MTB_SAFETY_INTERRUPTABLE;
                     }
                 case 205:
@@ -825,7 +825,7 @@ namespace ZENLELIO.MTB.MicControl
                 case 201:
                 case 220:
                     {
-                        return (!ledgBits) ?
+                        return (!ledgConditionMet) ?
                             MTBLaserSafety.MTB_SAFETY_NOTINTERRUPTABLE : MTBLaserSafety.MTB_SAFETY_INTERRUPTABLE;
                     }
             }
@@ -951,14 +951,14 @@ namespace ZENLELIO.MTB.MicControl
             MTBContrastManagerModes contrastMode = ReadContrastManagerMode();
             OnMTBContrastManagerModeChangedEvent(contrastMode);
             m_ContrastManagerMode = contrastMode;
-            MTBContrastManagerContrastMethods contrastModeCan29  = ReadContrastManagerContrastMethods();
-            OnMTBContrastManagerContrastMethodsChangedEvent(contrastModeCan29);
-            m_ContrastManagerContrastMethods = contrastModeCan29;
+            MTBContrastManagerContrastMethods contrastMethod  = ReadContrastManagerContrastMethods();
+            OnMTBContrastManagerContrastMethodsChangedEvent(contrastMethod);
+            m_ContrastManagerContrastMethods = contrastMethod;
             // The active method is read after the available methods, so clients get the set of
             // methods before the method that is selected.
-            contrastModeCan29 = ReadContrastManagerContrastMethod();
-            OnMTBContrastManagerContrastMethodChangedEvent(contrastModeCan29);
-            m_ContrastManagerContrastMethod = contrastModeCan29;
+            contrastMethod = ReadContrastManagerContrastMethod();
+            OnMTBContrastManagerContrastMethodChangedEvent(contrastMethod);
+            m_ContrastManagerContrastMethod = contrastMethod;
 
             MTBLightManagerModes lightManagerMode = ReadLightManagerMode();
             OnMTBLightManagerModeChangedEvent(lightManagerMode);
