@@ -65,9 +65,8 @@ namespace ZENLELIO.MTB.MicControl
 				return false;
 
 			//extract output
-			byte[] returnData = (byte[])recvData;
 			// A failed send reports the lock as off rather than raising an error.
-			return (returnData[1] != 0);
+			return ((byte[])recvData)[1] != 0;
 		}
 
 		#endregion
