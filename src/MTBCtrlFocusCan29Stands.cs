@@ -120,7 +120,7 @@ namespace ZENLELIO.MTB.MicControl
                     object message;
                     // Readback of the software application identifier. A send or read failure
                     // yields 0 and leaves the cache empty.
-                    if (((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)NodeAddressEnum.Slave29, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, (short)CommandClass.cmdClassSW, (short)Cmd_NrSW.cmdApplicationIdentifier, (object)"", out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false) return 0;
+                    if (((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)NodeAddressEnum.Slave29, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, (short)CommandClass.cmdClassSW, (short)Cmd_NrSW.cmdApplicationIdentifier, "", out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false) return 0;
                     string appVersion;
                     try
                     {
@@ -313,7 +313,7 @@ namespace ZENLELIO.MTB.MicControl
                 short PID = ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.RequestID(m_SyncTimeout, new ProcessIDTimeoutFunc(OnStopCompleted), m_ID, null);
                 // Payload is the CAN ID followed by a zero byte. If sending fails, the process ID
                 // is released here because no acknowledgement will come.
-                if (SendMessage((short)DLC29Enum.Can29, (short)MasterAddressEnum.MSG_ID_TRAXX_1, (short)0, PID, new byte[] { (byte)m_CanID, (byte)0 }) == false)
+                if (SendMessage((short)DLC29Enum.Can29, (short)MasterAddressEnum.MSG_ID_TRAXX_1, 0, PID, new byte[] { (byte)m_CanID, 0 }) == false)
                 {
                     ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.ReleaseID(PID);
                     return false;

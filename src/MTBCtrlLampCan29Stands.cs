@@ -223,8 +223,8 @@ namespace ZENLELIO.MTB.MicControl
 
                 // Readback of the maximum lamp position. The hardware value must equal the
                 // configured MaxPositionADValue, or setup stops with a configuration change.
-                bool ok = ((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, 
-                    (short)MasterAddressEnum.MSG_ID_CTXX_LAMP_0, (short)CommandSubNr_CTxx.LampThermalPosRead, (object)data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID);
+                bool ok = ((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, 
+                    (short)MasterAddressEnum.MSG_ID_CTXX_LAMP_0, (short)CommandSubNr_CTxx.LampThermalPosRead, data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID);
                 if (ok)
                 {
                     maxPos = MTBTool.ConvertCan29Short((byte[])message, 1);
@@ -244,7 +244,7 @@ namespace ZENLELIO.MTB.MicControl
                     // started locally and the status comes from its cache instead of another read.
                     if (maxPos == 1) 
                     {
-                        ((MTBCtrlBase)this).StartMonitoring("MainCtrl");
+                        StartMonitoring("MainCtrl");
                         maxPos = m_BaseCan29StandsComponent.Status;
                     }
                     else
@@ -305,10 +305,10 @@ namespace ZENLELIO.MTB.MicControl
 		    // The process ID timeout adds 100 ms to the caller's timeout (or to m_SyncTimeout when
 		    // none is given), leaving room for the acknowledgement before the wait ends. The
 		    // position is stored as the tag for error reports.
-		    short PID = ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.RequestID((timeout > 0 ? timeout : m_SyncTimeout) + 100, new ProcessIDTimeoutFunc(OnCompleted), m_ID, (object)position);
+		    short PID = ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.RequestID((timeout > 0 ? timeout : m_SyncTimeout) + 100, new ProcessIDTimeoutFunc(OnCompleted), m_ID, position);
 			// Payload is the CAN ID byte followed by the position as a CAN29 short.
 			byte[] data = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (short)position });
-			if ( ((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.CZCOM_NrMsg, 
+			if ( ((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage(CZCom_MessageType.CZCOM_NrMsg, 
                     (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29, (short)MasterAddressEnum.MSG_ID_CTXX_LAMP_0, 
                     m_IsLocked ? (short)CommandSubNr_CTxx.LampThermalPosSetLocked : (short)CommandSubNr_CTxx.LampThermalPosSet, PID, data) == false)
 			{
@@ -329,9 +329,9 @@ namespace ZENLELIO.MTB.MicControl
 
 			object message;
             byte[] data = new byte[] { (byte)m_CanID};
-            if (((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
+            if (((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                     (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, (short)MasterAddressEnum.MSG_ID_CTXX_LAMP_0, 
-                    (short)CommandSubNr_CTxx.LampThermalPosSet, (object)data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false) 
+                    (short)CommandSubNr_CTxx.LampThermalPosSet, data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false) 
 				return -1;
 
 			// The position is a short at byte 1 of the reply. A failed read returns -1, which lies
@@ -358,10 +358,10 @@ namespace ZENLELIO.MTB.MicControl
 			byte[] data = new byte[] { (byte)m_CanID, (onOff == MTBOnOff.OnOn) ? (byte)0x02 : (byte)0x01};
             // The shared port process ID is used here, not a requested one. Completion therefore
             // depends on the acknowledgement reaching OnCompleted.
-            if (((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.CZCOM_NrMsg, 
+            if (((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage(CZCom_MessageType.CZCOM_NrMsg, 
                     (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29, 
                     (short)MasterAddressEnum.MSG_ID_TRAXX_0, m_IsLocked ? (short)CommandSubNr_Traxx.MotorSetParamLocked : (short)CommandSubNr_Traxx.MotorSetParam, 
-                    (short)((MTBCtrlCanPortDevice)m_Device).CanProcID, (object)data) == false)
+                    ((MTBCtrlCanPortDevice)m_Device).CanProcID, data) == false)
 			{
 				m_Device.UpdateComponentIsBusy(m_ID, BusyState.Idle);
 				return false;
@@ -383,10 +383,10 @@ namespace ZENLELIO.MTB.MicControl
 			// On is 0x01 and off is 0x00. ReadOnOff treats any non-zero value, including 0x02, as
 			// on.
 			byte[] data = new byte[] { (byte)m_CanID, (onOff == MTBOnOff.OnOn) ? (byte)0x01 : (byte)0x00};
-            if (((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.CZCOM_NrMsg, 
+            if (((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage(CZCom_MessageType.CZCOM_NrMsg, 
                     (short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29, 
                     (short)MasterAddressEnum.MSG_ID_TRAXX_0, m_IsLocked ? (short)CommandSubNr_Traxx.MotorSetParamLocked : (short)CommandSubNr_Traxx.MotorSetParam, 
-                    (short)((MTBCtrlCanPortDevice)m_Device).CanProcID, (object)data) == false)
+                    ((MTBCtrlCanPortDevice)m_Device).CanProcID, data) == false)
 			{
 				m_Device.UpdateComponentIsBusy(m_ID, BusyState.Idle);
 				return false;
@@ -402,9 +402,9 @@ namespace ZENLELIO.MTB.MicControl
 		{
 			object message;
 			byte[] data = new byte[] { (byte)m_CanID};
-            if (((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, 
+            if (((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, 
                     (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, (short)MasterAddressEnum.MSG_ID_TRAXX_0, 
-                    (short)CommandSubNr_Traxx.MotorSetParam, (object)data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false)
+                    (short)CommandSubNr_Traxx.MotorSetParam, data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false)
 				return MTBOnOff.OnOff;
 
 			// Only 0x02 counts as 3200K on. A failed read is reported as off.
@@ -421,10 +421,10 @@ namespace ZENLELIO.MTB.MicControl
 		{
 		    object message;
 			byte[] data = new byte[] { (byte)m_CanID};
-            if (((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, 
+            if (((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress, 
                     (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, 
                     (short)MasterAddressEnum.MSG_ID_TRAXX_0, 
-                    (short)CommandSubNr_Traxx.MotorSetParam, (object)data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false) 
+                    (short)CommandSubNr_Traxx.MotorSetParam, data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID) == false) 
 				return MTBOnOff.OnOff;
 
 			// A failed read is reported as off, the same as a zero byte.
@@ -445,7 +445,7 @@ namespace ZENLELIO.MTB.MicControl
 
             // Position is read first, then status, then on/off and 3200K. A status read failure
             // returns false after the position has already been updated.
-            UpdatePosition(((MTBCtrlContinual)this).ReadPosition());
+            UpdatePosition(ReadPosition());
 
             int statusBits;
             if (!m_BaseCan29StandsComponent.ReadStatus(out statusBits))
