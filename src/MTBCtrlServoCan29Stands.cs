@@ -220,9 +220,9 @@ namespace ZENLELIO.MTB.MicControl
 
             try
             {
-                bool bOK = ((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg( (Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
+                bool bOK = ((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg( (Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                                                                                                MTBCanInterface.CanMainCtrlGroup,
-                                                                                               (Int16)24,
+                                                                                               24,
                                                                                                MTBCanInterface.ClsSDO_StatusMessage,
                                                                                                MTBCanInterface.CmdMaxPosition, 
                                                                                                data, 
@@ -323,7 +323,7 @@ namespace ZENLELIO.MTB.MicControl
             Int16 pID = ((MTBCtrlCanPortDevice)m_Device).CanProcIDs.RequestID(((timeout > 0) ? timeout : m_SyncTimeout) + 100, new ProcessIDTimeoutFunc(OnCompleted), m_ID, position);
             byte[] data = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (Int16)position });
 
-            if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage( CZCom_MessageType.CZCom_MsgType_Answer,
+            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage( CZCom_MessageType.CZCom_MsgType_Answer,
                                                                                 (Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                                                                                 MTBCanInterface.CanMainCtrlGroup,
                                                                                 MTBCanInterface.CanToSimpleServoGroup,
@@ -358,9 +358,9 @@ namespace ZENLELIO.MTB.MicControl
 
             byte[] data = new byte[] { (byte)m_CanID };
 
-            if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
+            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                                                                                MTBCanInterface.CanMainCtrlGroup,
-                                                                               (Int16)24,
+                                                                               24,
                                                                                MTBCanInterface.ClsSDO_StatusMessage,
                                                                                MTBCanInterface.CmdReqPosition,
                                                                                data, out response,
@@ -390,7 +390,7 @@ namespace ZENLELIO.MTB.MicControl
                         
             byte[] data = MTBTool.ConvertCan29Data(new object[] { (byte)m_CanID, (Int16)speed });
 
-            return ((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendMessage(CZCom_MessageType.CZCom_MsgType_Answer,
+            return ((MTBCtrlCanPortDevice)m_Device).CanPort.SendMessage(CZCom_MessageType.CZCom_MsgType_Answer,
                                                                                 (Int16)((MTBCtrlCanPortDevice)m_Device).CanNodeAddress,
                                                                                 MTBCanInterface.CanMainCtrlGroup,
                                                                                 withCompletion ? MTBCanInterface.CanToSimpleServoGroup : MTBCanInterface.CanToSimpleServoGroupNC,

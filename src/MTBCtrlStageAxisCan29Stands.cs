@@ -75,7 +75,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // read controller from unit
                 object info;
-                if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)m_CanID, (short)16, (short)24, (short)2, (short)9, "", out info, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
+                if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, 16, 24, 2, 9, "", out info, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
                 {
                     // A failed read leaves the cache Unknown, so the next call tries again.
                     return ControllerType.Unknown;
@@ -215,12 +215,12 @@ namespace ZENLELIO.MTB.MicControl
         {
             object ret = null;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!((IPort)((MTBCtrlCanPortDevice)m_Device).CanPort).SendReadCan29Msg((short)m_CanID, (short)16, (short)24, (short)95, (short)160, (object)data, out ret, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
+            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, 16, 24, 95, 160, data, out ret, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
             {
                 return MTBOnOff.Off;
             }
             // Byte 1 of the reply carries the state; any non-zero value counts as On.
-            return (((byte[])ret)[1] > (byte)0) ? MTBOnOff.On : MTBOnOff.Off;
+            return (((byte[])ret)[1] > 0) ? MTBOnOff.On : MTBOnOff.Off;
         }
 
         protected override byte GetPositionMoveMode(MTBCmdSetModes mode)
@@ -325,7 +325,7 @@ namespace ZENLELIO.MTB.MicControl
                 // Non-ITK controllers stop through a direct message carrying the CAN id and a zero
                 // byte; the result of the send is returned.
                 byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)0);
-                retVal = this.SendMessage((short)27, (short)163, (short)0, (object)data);
+                retVal = this.SendMessage(27, 163, 0, data);
             }
             return retVal;
         } 
