@@ -229,7 +229,7 @@ namespace ZENLELIO.MTB.MicControl
                 ConfigurationHasChanged = true;
                 // Marks the configuration as changed so the setup is re-examined, then wraps the
                 // cause in the init-from-hardware error.
-                throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), (MTBExceptionCode)unchecked((int)0x80041020), e);
+                throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), MTBExceptionCode.InitFromHardwareExcpt, e);
             }
             // Speed and acceleration need focus firmware 3.0 or later and a device firmware inside
             // one of the listed windows. For example, device 2.2 qualifies while device 2.1 or

@@ -202,7 +202,7 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				// Any failure building the simulation is reported as a configuration-file error
 				// naming this lamp.
-				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), (MTBExceptionCode)unchecked((int)0x80041003), e, new object[] {String.Concat("LampCan29Stands \"", Name, "\"")});
+				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.MTBCfgFileExcpt, e, new object[] {String.Concat("LampCan29Stands \"", Name, "\"")});
 			}
 		}
 
@@ -281,7 +281,7 @@ namespace ZENLELIO.MTB.MicControl
 			catch (Exception e)
 			{
 				ConfigurationHasChanged = true;
-				throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), (MTBExceptionCode)unchecked((int)0x80041020), e);
+				throw new MTBException(MTBResource.Instance.GetResString("errInitFromHW"), MTBExceptionCode.InitFromHardwareExcpt, e);
 			}
 			return true;
 		}
