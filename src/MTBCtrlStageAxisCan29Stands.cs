@@ -3,6 +3,7 @@ using System.Reflection;
 
 using log4net;
 using CZCANSRVLib;
+using MTBKernelCan29;
 
 using ZENLELIO.MTB.Api;
 using ZENLELIO.MTB.MicControl;
@@ -75,7 +76,7 @@ namespace ZENLELIO.MTB.MicControl
             {
                 // read controller from unit
                 object info;
-                if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, 16, 24, 2, 9, "", out info, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
+                if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, (short)CommandClass.cmdClassSW, 9, "", out info, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
                 {
                     // A failed read leaves the cache Unknown, so the next call tries again.
                     return ControllerType.Unknown;
@@ -215,7 +216,7 @@ namespace ZENLELIO.MTB.MicControl
         {
             object ret = null;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, 16, 24, 95, 160, data, out ret, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
+            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, 95, 160, data, out ret, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
             {
                 return MTBOnOff.Off;
             }
@@ -325,7 +326,7 @@ namespace ZENLELIO.MTB.MicControl
                 // Non-ITK controllers stop through a direct message carrying the CAN id and a zero
                 // byte; the result of the send is returned.
                 byte[] data = MTBTool.ConvertCan29Data((byte)m_CanID, (byte)0);
-                retVal = this.SendMessage(27, 163, 0, data);
+                retVal = this.SendMessage(27, (short)MasterAddressEnum.MSG_ID_TRAXX_1, 0, data);
             }
             return retVal;
         } 
