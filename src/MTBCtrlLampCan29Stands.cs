@@ -142,8 +142,7 @@ namespace ZENLELIO.MTB.MicControl
 							}
 							case (short)CommandSubNr_Can29Monitoring.MotorSetMonAck:
 							{
-							    short pos = MTBTool.ConvertCan29Short(data, 1);
-							    UpdateSettled(pos);
+							    UpdateSettled(MTBTool.ConvertCan29Short(data, 1));
 							    // Settled clears the busy state only when no move is in progress,
 							    // so the end of a move is not cut short.
 							    if ((m_IsBusy & BusyState.Moving) == 0)
@@ -152,8 +151,7 @@ namespace ZENLELIO.MTB.MicControl
 							}
 							case (short)CommandSubNr_Can29Monitoring.MotorStatusMonAck:
 							{
-							    int status = MTBTool.ConvertCan29Long(data, 1);
-							    m_BaseCan29StandsComponent.ProcessStatus(status, false);
+							    m_BaseCan29StandsComponent.ProcessStatus(MTBTool.ConvertCan29Long(data, 1), false);
 							    break;
 							}
 						} //end of switch

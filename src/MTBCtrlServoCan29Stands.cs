@@ -108,9 +108,7 @@ namespace ZENLELIO.MTB.MicControl
                             break;
 
                         case MTBCanInterface.CmdActSettled:
-                            Int16 settledState = MTBTool.ConvertCan29Short(data, 1);
-
-                            UpdateSettled(settledState);
+                            UpdateSettled(MTBTool.ConvertCan29Short(data, 1));
                             // While homing, a settled report must not clear the busy state; only
                             // the settled value is taken.
                             if ((m_IsBusy & BusyState.Homing) == BusyState.Homing) return;
@@ -118,9 +116,7 @@ namespace ZENLELIO.MTB.MicControl
                             m_Device.UpdateComponentIsBusy(m_ID, BusyState.Idle);
                             break;
                         case MTBCanInterface.CmdActStatus:
-                            int status = MTBTool.ConvertCan29Long(data, 1);
-
-                            m_BaseCan29StandsComponent.ProcessStatus(status, false);
+                            m_BaseCan29StandsComponent.ProcessStatus(MTBTool.ConvertCan29Long(data, 1), false);
                             break;
                     }
                     break;
@@ -354,7 +350,6 @@ namespace ZENLELIO.MTB.MicControl
             if (m_Motorization == MTBMotorization.PCMotorized) return m_Position;
 
             object response;
-            int position;
 
             byte[] data = new byte[] { (byte)m_CanID };
 
@@ -366,11 +361,9 @@ namespace ZENLELIO.MTB.MicControl
                                                                                data, out response,
                                                                                ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0)) return -1;
 
-            position = MTBTool.ConvertCan29Short((byte[])response, 1);
-
             // -1 means the read failed. Callers such as StartMonitoring pass it on as the position
             // without checking it.
-            return position;
+            return MTBTool.ConvertCan29Short((byte[])response, 1);
         } // ReadPosition
 
 

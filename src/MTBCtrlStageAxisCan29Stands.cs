@@ -137,8 +137,7 @@ namespace ZENLELIO.MTB.MicControl
             try
             {
                 // determine controller type
-                ControllerType ctrlType = GetControllerType();
-                switch (ctrlType)
+                switch (GetControllerType())
                 {
                     // Unknown is forced to TANGO so the overrides below take the TANGO paths
                     // instead of deferring to the base class.
