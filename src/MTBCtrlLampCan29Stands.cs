@@ -216,7 +216,7 @@ namespace ZENLELIO.MTB.MicControl
 			{
 				object message = null;
                 
-				int maxPos = 0;
+				int value = 0;
                 byte[] data = new byte[] { (byte)m_CanID};
 
                 // Readback of the maximum lamp position. The hardware value must equal the
@@ -225,29 +225,29 @@ namespace ZENLELIO.MTB.MicControl
                     (short)MasterAddressEnum.MSG_ID_CTXX_LAMP_0, (short)CommandSubNr_CTxx.LampThermalPosRead, data, out message, ((MTBCtrlCanPortDevice)m_Device).CanProcID);
                 if (ok)
                 {
-                    maxPos = MTBTool.ConvertCan29Short((byte[])message, 1);
-                    if (maxPos != m_MaxPositionADValue)
+                    value = MTBTool.ConvertCan29Short((byte[])message, 1);
+                    if (value != m_MaxPositionADValue)
                     {
                         ConfigurationHasChanged = true;
-                        TraceConfigChanged("MaxPosition", maxPos.ToString(), m_MaxPositionADValue.ToString());
+                        TraceConfigChanged("MaxPosition", value.ToString(), m_MaxPositionADValue.ToString());
                         return false;
                     }
-                    // From here maxPos is reused: first it holds the monitoring flag, then the
+                    // From here value is reused: first it holds the monitoring flag, then the
                     // status word.
-                    ok = m_BaseCan29StandsComponent.ReadMonitoringStatus(out maxPos);
+                    ok = m_BaseCan29StandsComponent.ReadMonitoringStatus(out value);
                 }
                 if (ok)
                 {
                     // A flag of 1 means the hardware is already monitoring. Monitoring is then
                     // started locally and the status comes from its cache instead of another read.
-                    if (maxPos == 1) 
+                    if (value == 1) 
                     {
                         StartMonitoring("MainCtrl");
-                        maxPos = m_BaseCan29StandsComponent.Status;
+                        value = m_BaseCan29StandsComponent.Status;
                     }
                     else
                     {
-                        ok = m_BaseCan29StandsComponent.ReadStatus(out maxPos);
+                        ok = m_BaseCan29StandsComponent.ReadStatus(out value);
                     }
                 }
                 if (ok)
@@ -255,14 +255,14 @@ namespace ZENLELIO.MTB.MicControl
                     int motorization;
                     // Bits 2 and 3 of the status word hold the motorization. For example, status
                     // 0x08 gives (0x08 >> 2) & 3 = 2, which must match the configuration.
-                    if ((motorization = (maxPos >> 2) & 3) != (int)m_Motorization)
+                    if ((motorization = (value >> 2) & 3) != (int)m_Motorization)
                     {
                         ConfigurationHasChanged = true;
                         TraceConfigChanged("Motorization", motorization.ToString(), m_Motorization.ToString());
                         return false;
                     }
 
-                    m_BaseCan29StandsComponent.ProcessStatus(maxPos, false);
+                    m_BaseCan29StandsComponent.ProcessStatus(value, false);
                 }
                 
                 // Runs even if an earlier read failed. Either failure is reported as a
