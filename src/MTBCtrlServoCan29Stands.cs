@@ -264,12 +264,12 @@ namespace ZENLELIO.MTB.MicControl
 
                 if (bOK)
                 {
-                    int status = 0;
+                    int motorization = 0;
                     // Motorization
-                    if ((status = ((newVal >> 2) & 0x03)) != (int)m_Motorization)
+                    if ((motorization = ((newVal >> 2) & 0x03)) != (int)m_Motorization)
                     {
                         ConfigurationHasChanged = true;
-                        TraceConfigChanged("Motorization", status.ToString(), m_Motorization.ToString());
+                        TraceConfigChanged("Motorization", motorization.ToString(), m_Motorization.ToString());
                         return false;
                     }
 
