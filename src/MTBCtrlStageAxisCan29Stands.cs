@@ -213,14 +213,14 @@ namespace ZENLELIO.MTB.MicControl
 
         protected override MTBOnOff ReadClosedLoop()
         {
-            object ret = null;
+            object response = null;
             byte[] data = new byte[] { (byte)m_CanID };
-            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, 95, 160, data, out ret, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
+            if (!((MTBCtrlCanPortDevice)m_Device).CanPort.SendReadCan29Msg((short)m_CanID, (short)NodeAddressEnum.Master, (short)DLC29Enum.Can29Readback, 95, 160, data, out response, ((MTBCtrlCanPortDevice)m_Device).CanProcID, 0))
             {
                 return MTBOnOff.Off;
             }
             // Byte 1 of the reply carries the state; any non-zero value counts as On.
-            return (((byte[])ret)[1] > 0) ? MTBOnOff.On : MTBOnOff.Off;
+            return (((byte[])response)[1] > 0) ? MTBOnOff.On : MTBOnOff.Off;
         }
 
         protected override byte GetPositionMoveMode(MTBCmdSetModes mode)
