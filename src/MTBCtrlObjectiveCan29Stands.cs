@@ -64,14 +64,14 @@ namespace ZENLELIO.MTB.MicControl
                 // Rounded to two decimals with the default to-even midpoint rule, so a stored
                 // 0.125 becomes 0.12.
                 if (descriptors[descript].DataType == MTBCan29Descriptor.DescriptorDataType.FLOAT)
-                    m_Magnification = Math.Round((double)descriptors[descript].FloatVal, 2);
+                    m_Magnification = Math.Round(descriptors[descript].FloatVal, 2);
             }
 
             descript = 19 + position * 16;
             if (descriptors.ContainsKey(descript))
             {
                 if (descriptors[descript].DataType == MTBCan29Descriptor.DescriptorDataType.FLOAT)
-                    m_Aperture = Math.Round((double)descriptors[descript].FloatVal, 2);
+                    m_Aperture = Math.Round(descriptors[descript].FloatVal, 2);
             }
 
             descript = 20 + position * 16;
@@ -111,7 +111,7 @@ namespace ZENLELIO.MTB.MicControl
             if (descriptors.ContainsKey(descript))
             {
                 if (descriptors[descript].DataType == MTBCan29Descriptor.DescriptorDataType.USHORT)
-                    m_WorkingDistance = (Int32)descriptors[descript].UShortVal;
+                    m_WorkingDistance = descriptors[descript].UShortVal;
             }
 
             descript = 23 + position * 16;

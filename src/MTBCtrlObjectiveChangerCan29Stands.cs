@@ -76,7 +76,7 @@ namespace ZENLELIO.MTB.MicControl
 			short position = (short)(msgBytes[2] / 16 - 1);
 
 			MTBCan29Descriptor desc = new MTBCan29Descriptor(msgBytes);
-			m_DescriptorEntries[(int)msgBytes[2]] = desc;
+			m_DescriptorEntries[msgBytes[2]] = desc;
 			// An offset of 23 (0x17) within the position block holds the objective type string.
 			// Only its arrival triggers rebuilding the element.
 			if (msgBytes[2] - position * 16 == 23)      // Objective has arrived

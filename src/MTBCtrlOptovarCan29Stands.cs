@@ -40,7 +40,7 @@ namespace ZENLELIO.MTB.MicControl
             // becomes 1.6.
             if (descriptors.ContainsKey(32) && ((MTBCan29Descriptor)descriptors[32]).DataType == MTBCan29Descriptor.DescriptorDataType.FLOAT)
             {
-                m_Magnification = System.Math.Round((double)((MTBCan29Descriptor)descriptors[32]).FloatVal, 2);
+                m_Magnification = System.Math.Round(((MTBCan29Descriptor)descriptors[32]).FloatVal, 2);
             }
 
             // Uses the reflector XML builder, since this class answers the reflector interface.

@@ -43,7 +43,7 @@ namespace ZENLELIO.MTB.MicControl
                 string sID    = ((MTBCan29Descriptor)m_DescriptorEntries[0x11]).StringVal;
                 // Applications at version 0.806 or lower build only from the ID and XML lookup,
                 // with no stand descriptor data.
-                if(m_Device.ApplicationVersion <= (float)0.806)
+                if(m_Device.ApplicationVersion <= 0.806f)
                 {
                     CreateReflectorType(null, sID, null, position, false);
                     return;
@@ -85,7 +85,7 @@ namespace ZENLELIO.MTB.MicControl
                     // position's descriptor address.
                     if(descriptorEntries == null || !descriptorEntries.ContainsKey(0x10))
                     {
-                        byte[] messageBytes = (byte[])((MTBCtrlCan29Device)m_Device).ReadDescriptorCmd(true, (UInt16)(5377 + position), (UInt16)0x10, null);
+                        byte[] messageBytes = (byte[])((MTBCtrlCan29Device)m_Device).ReadDescriptorCmd(true, (UInt16)(5377 + position), 0x10, null);
                         refl.LongName = MTBTool.ConvertCan29String(messageBytes, 4);
                     }
                     else
@@ -212,7 +212,7 @@ namespace ZENLELIO.MTB.MicControl
 
 						byte[] messageBytes = 
 							(byte[])((MTBCtrlCan29Device)m_Device).ReadDescriptorCmd(
-							true, sendId, (ushort)0x11, null);
+							true, sendId, 0x11, null);
 
 						string firstID	= MTBTool.ConvertCan29String(messageBytes, 4);
 						// An XML entry matching the ID takes priority. The other descriptors are
