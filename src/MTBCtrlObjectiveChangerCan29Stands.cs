@@ -192,15 +192,12 @@ namespace ZENLELIO.MTB.MicControl
 				XmlNode hasOilStopNode = node["HasOilStop"];
 				if (hasOilStopNode != null)
 				{
-					string innerXml = hasOilStopNode.InnerXml;
-					this.m_HasOilStop = Boolean.Parse(innerXml);
+					this.m_HasOilStop = Boolean.Parse(hasOilStopNode.InnerXml);
 				}
 			}
 			catch (Exception ex)
 			{
-				string strMsg = MTBResource.Instance.GetResString("errConfigFile");
-				MTBException exception = new MTBException(strMsg, MTBExceptionCode.MTBCfgFileExcpt, ex, "ObjectiveChangerCan29Stands \"" + Name + "\"");
-				throw exception;
+				throw new MTBException(MTBResource.Instance.GetResString("errConfigFile"), MTBExceptionCode.MTBCfgFileExcpt, ex, "ObjectiveChangerCan29Stands \"" + Name + "\"");
 			}
 
 			/*
@@ -212,8 +209,7 @@ namespace ZENLELIO.MTB.MicControl
 				// base class has not already done so.
 				if (base.ConfigurationHasChanged == false)
 				{
-					MTBCtrlObjectiveChangerCan29Stands toCompareTypedObject = (MTBCtrlObjectiveChangerCan29Stands)toCompare;
-					if (this.m_HasOilStop != toCompareTypedObject.m_HasOilStop)
+					if (this.m_HasOilStop != ((MTBCtrlObjectiveChangerCan29Stands)toCompare).m_HasOilStop)
 						base.ConfigurationHasChanged = true;
 				}
 			}

@@ -34,8 +34,7 @@ namespace ZENLELIO.MTB.MicControl
 			base.InitFromXML(node, toCompare);
 
 			//---
-			MTBLightPathLocations position = ((MTBCtrlRLTLSwitchState)(m_Elements[0])).State;
-			if (position == MTBLightPathLocations.Reflected)
+			if (((MTBCtrlRLTLSwitchState)(m_Elements[0])).State == MTBLightPathLocations.Reflected)
 				m_PositionRL = 1;
 			else
 				m_PositionRL = 2;
@@ -59,9 +58,7 @@ namespace ZENLELIO.MTB.MicControl
 			if ((m_Accessibility & (MTBAccessibility.Global | MTBAccessibility.Own)) == 0)
 				return true;
 
-			int curPosition = ReadPosition();
-
-			if (curPosition == m_PositionRL)
+			if (ReadPosition() == m_PositionRL)
 			{
 				if (m_HalogenLampRL != null)
 					m_HalogenLampRL.IsActive = true;

@@ -68,8 +68,7 @@ namespace ZENLELIO.MTB.MicControl
 
                 // Values above 32767 wrap to negative in this unchecked cast. The getters cast
                 // back to ushort, which restores them: 40000 becomes -25536 and then 40000 again.
-                MTBReflectorWavelengthArea wlwa = new MTBReflectorWavelengthArea((Int16)k1, (Int16)k2, (Int16)k3, (Int16)k4, (Int16)k5);
-                wlaList.Add(wlwa);
+                wlaList.Add(new MTBReflectorWavelengthArea((Int16)k1, (Int16)k2, (Int16)k3, (Int16)k4, (Int16)k5));
             }
 
             // Null rather than an empty array when no band was found. Every band getter tests for
