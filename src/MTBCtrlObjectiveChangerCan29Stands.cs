@@ -152,16 +152,16 @@ namespace ZENLELIO.MTB.MicControl
 			// only handle info messages from the own CAN node with command 0xA0 or 0xA1
 			if ((msgType != CZCom_MessageType.CZCom_MsgType_Info) || 
 				(sourceAddr != ((MTBCtrlCanPortDevice)m_Device).CanNodeAddress) 
-				||( (cmdNr != 0xA1)&&(cmdNr != 0xA0)))
+				||( (cmdNr != (int)Command.Read.SelectedPosition_Can29Stands_Changer)&&(cmdNr != (int)Command.Write.GotoPosition_Can29Stands_Changer)))
 				return;
 			
-			if (cmdClass == 7)
+			if (cmdClass == (short)CommandClass.ACCESS_REQ)
 			{
 				if (cmdSubNr == 0x05)
 				{
 					object[] pars;
 					pars = MTBTool.ConvertCan29Data(msgBytes, typeof(Int16), typeof(Byte));
-					if (cmdNr == 0xA0)
+					if (cmdNr == (int)Command.Write.GotoPosition_Can29Stands_Changer)
 					{
 						Int16 nSession = (Int16)pars[0];
 
