@@ -39,36 +39,36 @@ namespace ZENLELIO.MTB.MicControl
             // uses 96..100.
             for (int i = 0; i < 4;  i++)
             {
-                UInt16 k1 = 0, k2 = 0, k3 = 0, k4 = 0, k5 = 0;
+                UInt16 excitationLow = 0, excitationHigh = 0, beamSplitter = 0, emissionLow = 0, emissionHigh = 0;
 
                 Int32 descript = 48 + i * 16; // Wavelength 1
                 if (descriptors.ContainsKey(descript) && ((MTBCan29Descriptor)descriptors[descript]).DataType == MTBCan29Descriptor.DescriptorDataType.USHORT)
-                    k1 = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
+                    excitationLow = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
 
                 descript = 49 + i * 16; // Wavelength 2
                 if (descriptors.ContainsKey(descript) && ((MTBCan29Descriptor)descriptors[descript]).DataType == MTBCan29Descriptor.DescriptorDataType.USHORT)
-                    k2 = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
+                    excitationHigh = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
 
                 descript = 50 + i * 16; // Wavelength 3
                 if (descriptors.ContainsKey(descript) && ((MTBCan29Descriptor)descriptors[descript]).DataType == MTBCan29Descriptor.DescriptorDataType.USHORT)
-                    k3 = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
+                    beamSplitter = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
 
                 descript = 51 + i * 16; // Wavelength 4
                 if (descriptors.ContainsKey(descript) && ((MTBCan29Descriptor)descriptors[descript]).DataType == MTBCan29Descriptor.DescriptorDataType.USHORT)
-                    k4 = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
+                    emissionLow = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
 
                 descript = 52 + i * 16; // Wavelength 5
                 if (descriptors.ContainsKey(descript) && ((MTBCan29Descriptor)descriptors[descript]).DataType == MTBCan29Descriptor.DescriptorDataType.USHORT)
-                    k5 = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
+                    emissionHigh = ((MTBCan29Descriptor)descriptors[descript]).UShortVal;
 
                 // The scan ends at the first band whose five values are all zero, missing or
                 // mistyped. Later bands are never read, so the array holds no gaps.
-                if ((k1 == 0) && (k2 == 0) && (k3 == 0) && (k4 == 0) && (k5 == 0))
+                if ((excitationLow == 0) && (excitationHigh == 0) && (beamSplitter == 0) && (emissionLow == 0) && (emissionHigh == 0))
                     break;
 
                 // Values above 32767 wrap to negative in this unchecked cast. The getters cast
                 // back to ushort, which restores them: 40000 becomes -25536 and then 40000 again.
-                wlaList.Add(new MTBReflectorWavelengthArea((Int16)k1, (Int16)k2, (Int16)k3, (Int16)k4, (Int16)k5));
+                wlaList.Add(new MTBReflectorWavelengthArea((Int16)excitationLow, (Int16)excitationHigh, (Int16)beamSplitter, (Int16)emissionLow, (Int16)emissionHigh));
             }
 
             // Null rather than an empty array when no band was found. Every band getter tests for
