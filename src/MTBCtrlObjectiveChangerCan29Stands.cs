@@ -263,12 +263,12 @@ namespace ZENLELIO.MTB.MicControl
 						{
 							//--- objective not known
 							// read the remaining descriptors
-							for (int nNr = 16; nNr <= 29; nNr++)
+							for (int nOffset = 16; nOffset <= 29; nOffset++)
 							{
-								if (nNr == 20 || nNr == 21 || nNr == 23)  // these descriptors were read before
+								if (nOffset == 20 || nOffset == 21 || nOffset == 23)  // these descriptors were read before
 									continue;
 
-								nSlot = (i * 16) + nNr;
+								nSlot = (i * 16) + nOffset;
 								message = (Byte[])((MTBCtrlCan29Device)m_Device).ReadDescriptorCmd(true, 0x1410, (byte)nSlot);
 								m_DescriptorEntries[nSlot] = new MTBCan29Descriptor(message);
 							}
