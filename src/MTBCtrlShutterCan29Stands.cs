@@ -46,9 +46,9 @@ namespace ZENLELIO.MTB.MicControl
 
 			if ((mode & MTBCmdSetModes.Sync) == MTBCmdSetModes.Sync)
 			{
-				// exposeTime is in milliseconds. Multiplying by 10000 converts it to 100 ns ticks
-				// (for example, 50 ms gives 500000 ticks), counted as a long so it cannot overflow.
-				long exposeTicks = exposeTime * 10000L;
+				// exposeTime is in milliseconds and becomes 100 ns ticks (for example, 50 ms gives
+				// 500000 ticks), counted as a long so it cannot overflow.
+				long exposeTicks = exposeTime * TimeSpan.TicksPerMillisecond;
 				DateTime startTime = DateTime.UtcNow;
 				while ((DateTime.UtcNow - startTime).Ticks < exposeTicks)
 				{
@@ -80,7 +80,7 @@ namespace ZENLELIO.MTB.MicControl
 				Thread.Sleep(10);
 			}
 
-			long exposeTicks = exposeTime * 10000L;
+			long exposeTicks = exposeTime * TimeSpan.TicksPerMillisecond;
 			DateTime startTime = DateTime.UtcNow;
 			while ((DateTime.UtcNow - startTime).Ticks < exposeTicks)
 			{
