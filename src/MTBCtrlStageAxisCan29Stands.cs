@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 
 using log4net;
-using CZCANSRVLib;
 using MTBKernelCan29;
 
 using ZENLELIO.MTB.Api;
