@@ -1405,7 +1405,6 @@ namespace ZENLELIO.MTB.MicControl
                 base.Dispose(disposing);
             }
         }
-
+        #endregion IDisposable
     }
-#endregion IDisposable
 }
